@@ -1,0 +1,8 @@
+namespace Zalrotor.Oscilloscope
+{
+    public enum DorteVelTriggerMode
+	{
+		Auto,
+		Normal
+	}
+}

@@ -1,0 +1,12 @@
+namespace Zalrotor.Oscilloscope
+{
+    public enum DorteVelAcquisitionMode
+    {
+        Sample,
+        PeakDetect,
+        HiRes,
+        Average,
+        Envelope,
+        WfmDB,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Zalrotor.Oscilloscope
+{
+    public enum DorteVelAcquisitionStopAfter
+	{
+		RunStop,
+		Sequence
+	}
+}

@@ -1,0 +1,12 @@
+namespace Zalrotor.Oscilloscope
+{
+    public enum DorteVelDataTransferType
+    {
+        Unknown,
+        HardCopy,
+        AnalogWaveform,
+        DigitalWaveform,
+        MesurementData
+    }
+
+}

@@ -1,0 +1,10 @@
+namespace Zalrotor.Oscilloscope
+{
+    public interface IDorteVelAcquisition
+	{
+		DorteVelAcquisitionMode Mode { get; set; }
+
+		DorteVelAcquisitioneState State { get; set; }
+		DorteVelAcquisitionStopAfter StopAfter { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Zalrotor.Oscilloscope
+{
+    public interface IDorteVelFastAcq
+	{
+		bool State { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Zalrotor.Oscilloscope
+{
+    public interface IDorteVelHorizontal
+    {
+		long RecordLength { get; set; }
+	}
+}

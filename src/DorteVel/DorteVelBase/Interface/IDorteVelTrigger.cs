@@ -1,0 +1,8 @@
+namespace Zalrotor.Oscilloscope
+{
+    public interface IDorteVelTrigger
+	{
+		DorteVelTriggerMode Mode { get; set; }
+		void ForceTrigger();
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Zalrotor.Oscilloscope.Data
+{
+	public enum DataLoggerStopCondition
+	{
+		Manual,
+		TimeElapsed,
+		DateTime
+	}
+}

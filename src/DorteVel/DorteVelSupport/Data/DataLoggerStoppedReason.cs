@@ -1,0 +1,11 @@
+namespace Zalrotor.Oscilloscope.Data
+{
+	public enum DataLoggerStoppedReason
+	{
+		Error,
+		Manual,
+		DateTimePassed,
+		TimeDurationPassed,
+		AcquisitionLimit
+	}
+}

@@ -1,0 +1,9 @@
+namespace Zalrotor.Oscilloscope.Data
+{
+	public enum SaveOnEventStatus
+	{
+		Waiting,
+		Triggered,
+		TimerElapsed
+	}
+}

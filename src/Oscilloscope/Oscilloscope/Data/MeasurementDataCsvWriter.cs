@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace Zalrotor.Oscilloscope.Data
+{
+    public class MeasurementDataCsvWriter : IDisposable
+    {
+        private bool _headersWritten = false;
+
+        private StreamWriter _stream;
+        private StringBuilder _sb;
+        private int _numMeas;
+
+        public static void WriteMeasurementDataToCsv(ICollection<DorteVelMeasurementData> measData, string filename)
+        {
+            StreamWriter writer = File.CreateText(filename);
+
+            writer.WriteLine("Measurement,Source 1,Source 2,Value,Mean,Min,Max,StdDev,Count,Units");
+            foreach (DorteVelMeasurementData target in measData)
+                writer.WriteLine($"{target.Type},{target.Source1},{target.Source2},{target.Value},{target.Mean},{target.Min},{target.Max},{target.StdDev},{target.Count},{target.Units}");
+
+            writer.Close();
+        }
+
+        private void closeStream()
+        {
+            if (_stream != null)
+            {
+                _stream.Close();
+                _stream.Dispose();
+                _stream = null;
+            }
+        }
+
+        public bool TimestampsIncludeSubseconds { get; set; }
+
+        public MeasurementDataCsvWriter(string filename) : this(new StreamWriter(filename)) { }
+        public MeasurementDataCsvWriter(StreamWriter stream)
+        {
+            _stream = stream;
+            _sb = new StringBuilder(4192);
+            _sb.Clear();
+        }
+
+        public void WriteMeasurementValues(ICollection<DorteVelMeasurementData> measData, DateTime timestamp)
+        {
+            if (!_headersWritten)
+            {
+                _sb.Append(",");
+                foreach (DorteVelMeasurementData measData2 in measData)
+                    _sb.Append("Type," + measData2.Type + ",,,,,,");
+
+                _sb.Remove(_sb.Length - 1, 1);
+                _sb.AppendLine();
+
+
+                _sb.Append(",");
+                foreach (DorteVelMeasurementData measData2 in measData)
+                   _sb.Append("Source 1," + measData2.Source1 + ",,,,,,");
+                
+                _sb.Remove(_sb.Length - 1, 1);
+                _sb.AppendLine();
+
+                _sb.Append(",");
+                foreach (DorteVelMeasurementData measData2 in measData)
+                   _sb.Append("Source 2," + measData2.Source2 + ",,,,,,");
+
+                _sb.Remove(_sb.Length - 1, 1);
+                _sb.AppendLine();
+
+                _sb.Append(",");
+                foreach (DorteVelMeasurementData measData2 in measData)
+                    _sb.Append("Units," + measData2.Units + ",,,,,,");
+
+                _sb.Remove(_sb.Length - 1, 1);
+                _sb.AppendLine();
+
+                _sb.Append("Timestamp,");
+                foreach (DorteVelMeasurementData measData2 in measData)
+                    _sb.Append("Value,Mean,Min,Max,StdDEv,Count,,");
+
+               _sb.Remove(_sb.Length - 2, 2);
+                _sb.AppendLine();
+
+                _sb.AppendLine();
+
+                _stream.Write(_sb);
+                _stream.Flush();
+
+                _numMeas = measData.Count;
+                _headersWritten = true;
+            }
+
+            if (measData.Count != _numMeas) throw new ArgumentException("Measurement data contains the wrong number of measurements.", "measData");
+
+            string timestamp_fmt = TimestampsIncludeSubseconds ? "{0:MM/dd/yyyy hh:mm:ss.fff}," : "{0:MM/dd/yyyy hh:mm:ss},";
+
+            _sb.Clear();
+            _sb.AppendFormat(timestamp_fmt, timestamp);
+
+            foreach (DorteVelMeasurementData measData2 in measData)
+            {
+                string mean = !double.IsNaN(measData2.Mean) ? measData2.Mean.ToString() : string.Empty;
+                string min = !double.IsNaN(measData2.Min) ? measData2.Min.ToString() : string.Empty;
+                string max = !double.IsNaN(measData2.Max) ? measData2.Max.ToString() : string.Empty;
+                string stdDev = !double.IsNaN(measData2.StdDev) ? measData2.StdDev.ToString() : string.Empty;
+                _sb.Append($"{measData2.Value},{mean},{min},{max},{stdDev},{measData2.Count},,");
+            }
+            _sb.Remove(_sb.Length-2, 2);
+            _stream.WriteLine(_sb.ToString());
+            _stream.Flush();
+
+        }
+
+        /// <summary>
+        /// Finish writing and close the output stream.
+        /// </summary>
+        public void Close()
+        {
+            closeStream();
+        }
+
+        #region IDisposable Support
+        private bool disposedValue;
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!disposedValue)
+            {
+                if (disposing)
+                {
+                    closeStream();
+                }
+
+                disposedValue = true;
+            }
+        }
+       
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+        #endregion IDisposable Support
+    }
+}
