@@ -305,7 +305,7 @@ namespace Zalrotor.Oscilloscope
             }
 
             //is it a supported zalrotor'
-            if (id_split[0].ToLower() != "zalrotor" || DorteVelDriverSupport.GetModelSeries(id_split[1]) == DorteVelSeries.Unknown)
+            if (id_split[0].ToLower() != "zalrotor" || DorteVelDriverSupport.GetModelSeries(id_split[1]) == DorteVelSeries.NONE)
             {
                 Exception e = new Exception("The instrument at location " + vi.ResourceName + " is not supported.");
                 throw e;
@@ -718,7 +718,7 @@ namespace Zalrotor.Oscilloscope
         /// </summary>
         /// <param name="readBufferSize">The size to put in the read buffer</param>
         /// <returns>a reference to the data buffer</returns>
-        protected sbyte[] ReadBinaryBlockSByte(int readBufferSize)
+        protected sbyte[] ReadBinaryBlockSByte(int readBufferSize = 131072)
         {
             ReadStatus readStatus;
 
@@ -871,7 +871,7 @@ namespace Zalrotor.Oscilloscope
         /// <param name="readBufferSize">The size to put in the read buffer, must be an even multiple
         /// of 2</param>
         /// <returns>a reference to the data buffer</returns>
-        protected Int16[] ReadBinaryBlockInt16(int readBufferSize)
+        protected Int16[] ReadBinaryBlockInt16(int readBufferSize = 131072)
         {
             //a place to store data as it's read
             long read, totalDataLengthLeftToRead, dataLengthLeftToRead, bytesToRead;
@@ -921,7 +921,7 @@ namespace Zalrotor.Oscilloscope
         /// <param name="readBufferSize">The size to put in the read buffer, must be an even multiple
         /// of 4</param>
         /// <returns>a reference to the data buffer</returns>
-        protected UInt32[] ReadBinaryBlockUInt32(int readBufferSize)
+        protected UInt32[] ReadBinaryBlockUInt32(int readBufferSize = 131072)
         {
             //a place to store data as it's read
             long read, totalDataLengthLeftToRead, dataLengthLeftToRead, bytesToRead;
@@ -2716,7 +2716,7 @@ namespace Zalrotor.Oscilloscope
                 if (splits[i] == "1" ||
                     splits[i] == "ON")
                 {
-                    retVal.Add(String.Format("D{0:d}", i));
+                    retVal.Add(String.Format("D{0:d}", 15 - i));
                 }
             }
             

@@ -535,7 +535,7 @@ namespace Zalrotor.Oscilloscope.Data
 
                 foreach (string source in _AnalogDataSources)
                 {
-                    if (sources.Where(item => ((item.SourceName.ToLower() == source.ToLower()) && (item.Enabled))).FirstOrDefault() == null)
+                    if (!sources.Any(item => ((item.SourceName.ToLower() == source.ToLower()) && (item.Enabled))))
                     {
                         throw new Exception("The analog data source " + source + " is not enabled or does not exist.");
                     }

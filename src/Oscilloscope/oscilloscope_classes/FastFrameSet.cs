@@ -71,7 +71,7 @@ namespace Zalrotor.Oscilloscope.Data
         {
             get
             {
-                if (SummaryFrameMode != SummaryFrameMode.Off && ffData.Count > 0)
+                if (SummaryFrameMode != SummaryFrameMode.None && ffData.Count > 0)
                     return analogWaveformFromFrame(ffData.Count-1);
 
                 return null;
@@ -156,8 +156,8 @@ namespace Zalrotor.Oscilloscope.Data
                                             FrameNumber = frameIndex+1
                                         };
 
-            rtnWaveform.IsSummaryFrame = SummaryFrameMode != SummaryFrameMode.Off && frameIndex == this.FrameCount - 1;
-            rtnWaveform.SummaryFrameMode = rtnWaveform.IsSummaryFrame ? SummaryFrameMode : SummaryFrameMode.Off;
+            rtnWaveform.IsSummaryFrame = SummaryFrameMode != SummaryFrameMode.None && frameIndex == this.FrameCount - 1;
+            rtnWaveform.SummaryFrameMode = rtnWaveform.IsSummaryFrame ? SummaryFrameMode : SummaryFrameMode.None;
             return rtnWaveform;
         }
 

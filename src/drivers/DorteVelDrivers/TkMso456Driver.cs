@@ -6,7 +6,6 @@ using System.Text;
 using Zalrotor.Oscilloscope.Data;
 using Ivi.Visa;
 using System.Threading;
-using Zalrotor.Oscilloscope.Protocol;
 using Thread = System.Threading.Thread;
 
 namespace Zalrotor.Oscilloscope
@@ -779,7 +778,7 @@ namespace Zalrotor.Oscilloscope
                     for (int i = 1; i <= Capabilities.NumAnalogChannels; i++)
                     {
                         dsd.SourceName = string.Format("CH{0:d}_DALL", i);
-                        _vi.FormattedIO.WriteLine(string.Format("CH{0:d}_DALL:LABel:NAMe", i));
+                        _vi.FormattedIO.WriteLine(string.Format("CH{0:d}_DALL:LABel:NAMe?", i));
                         dsd.Label = _vi.RawIO.ReadString().Trim();
                         _vi.FormattedIO.WriteLine(string.Format("DIGGRP{0:d}:THReshold?", i));
                         float.TryParse(_vi.RawIO.ReadString(), out dsd.Threshold);

@@ -187,7 +187,7 @@ namespace Zalrotor.Oscilloscope
             label = QueryLabel(dataSource);
 
             _vi.FormattedIO.WriteLine("DATA:ENC SRI");
-            _vi.FormattedIO.WriteLine("WFMO:BYT_O MSB");
+            _vi.FormattedIO.WriteLine("WFMO:BYT_O LSB");
             horizontalScale = QueryOutputWaveformHorizontalScaling(WaveformType.Analog);
             // The 2000 series does not support horizontal extents.  In the specification
             // waveform horizontal extents are mandatory; therefore, always return 
