@@ -2315,6 +2315,7 @@ namespace Zalrotor.Oscilloscope
         /// <returns></returns>
         protected HardCopy baseFetchHardCopy(bool inkSaver)
         {
+            _abortHardCopy = false;
 
             //raise the data transfer started event - baseFetchHardCopy is the base class of the instrument supporting this method
             if (BaseDataTransferStarted != null)

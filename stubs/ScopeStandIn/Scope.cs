@@ -48,8 +48,6 @@ namespace ScopeStandIn
         {
             Model = model;
             Series = DorteVelDriverSupport.GetModelSeries(model);
-            if (Series == DorteVelSeries.NONE)
-                throw new ArgumentException("\"" + model + "\" is not a row of SupportedModels.csv.", "model");
             Channels = CountChannels();
             DigitalBits = CountDigitalBits();
             _sequenceTimer = new Timer(_ => { lock (_sync) Acquire(); });

@@ -32,16 +32,16 @@ namespace ScopeStandIn
         }
 
         /// <summary>The volts of an analog source: MATH is CH1 + CH2, a REF holds half of a channel, RF traces a tenth of CH1.</summary>
-        private double Volts(string source, double t)
+        private Func<double, double> Signal(string source)
         {
             Match m = Regex.Match(source, @"^(CH|MATH|REF|RF_)(\d*|[A-D])");
             int n = m.Groups[2].Value == "" ? 1 : char.IsLetter(m.Groups[2].Value[0]) ? m.Groups[2].Value[0] - 'A' + 1 : int.Parse(m.Groups[2].Value);
             switch (m.Groups[1].Value)
             {
-                case "CH": return Channel(n, t);
-                case "MATH": return Channel(1, t) + Channel(2, t);
-                case "REF": return 0.5 * Channel((n - 1) % Channels + 1, t);
-                default: return 0.1 * Channel(1, t);
+                case "CH": return t => Channel(n, t);
+                case "MATH": return t => Channel(1, t) + Channel(2, t);
+                case "REF": return t => 0.5 * Channel((n - 1) % Channels + 1, t);
+                default: return t => 0.1 * Channel(1, t);
             }
         }
 
@@ -75,7 +75,8 @@ namespace ScopeStandIn
 
         private int AcquiredFrames { get { return FastFrameOn ? (int)GetNumber("HOR:FAST:COUN") : 1; } }
 
-        private bool HasSummaryFrame { get { return FastFrameOn && Get("HOR:FAST:SUMF") != "NONE"; } }
+        /// <summary>A summary frame follows the acquired ones when one is set; the TDS7000 has none.</summary>
+        private bool HasSummaryFrame { get { return FastFrameOn && Series != Zalrotor.Oscilloscope.DorteVelSeries.TKTDS7K && Get("HOR:FAST:SUMF") != "NONE"; } }
 
         /// <summary>The frames the next CURVE? sends, numbered from 1; the summary frame follows the acquired ones.</summary>
         private IEnumerable<int> Frames
@@ -95,16 +96,6 @@ namespace ScopeStandIn
         private double FrameXZero(int frame)
         {
             return RecordStart + (FirstPoint - 1) * XIncrement + (Math.Min(frame, AcquiredFrames) - 1) * XIncrement / 8;
-        }
-
-        private double Sample(string source, int frame, long point)
-        {
-            if (frame > AcquiredFrames)
-            {
-                IEnumerable<double> all = Enumerable.Range(1, AcquiredFrames).Select(f => Sample(source, f, point));
-                return Get("HOR:FAST:SUMF").StartsWith("ENV") ? all.Max() : all.Average();
-            }
-            return Volts(source, FrameXZero(frame) + point * XIncrement);
         }
 
         private string FrameList(bool timestamps, string args)
@@ -162,30 +153,41 @@ namespace ScopeStandIn
             string source = Get("DAT:SOU");
             int width = (int)GetNumber("DAT:WID");
             bool digital = IsDigitalSource(source);
+            bool floats = IsFloatEncoding && !digital;
+            int size = floats ? (width == 8 ? 8 : 4) : width;
             bool msb = Get("WFMO:BYT_O") == "MSB";
             double[] y = YCoefficients();
+            double limit = Math.Pow(2, 8 * Math.Min(width, 7) - 1);
+            double xIncrement = XIncrement;
+            long count = PointCount;
+            int acquired = AcquiredFrames;
+            double[] xZeros = Enumerable.Range(1, acquired).Select(FrameXZero).ToArray();
+            bool envelope = Get("HOR:FAST:SUMF").StartsWith("ENV");
+            Func<double, double> signal = digital ? null : Signal(source);
             List<byte[]> blocks = new List<byte[]>();
             foreach (int frame in Frames)
             {
-                MemoryStream data = new MemoryStream();
-                for (long i = 0; i < PointCount; i++)
+                byte[] data = new byte[count * size];
+                for (long i = 0; i < count; i++)
                 {
                     byte[] point;
                     if (digital)
-                        point = BitConverter.GetBytes(DigitalWord(source, FrameXZero(frame) + i * XIncrement)).Take(width).ToArray();
-                    else if (IsFloatEncoding)
-                        point = width == 8 ? BitConverter.GetBytes(Sample(source, frame, i)) : BitConverter.GetBytes((float)Sample(source, frame, i));
+                        point = BitConverter.GetBytes(DigitalWord(source, xZeros[frame - 1] + i * xIncrement));
                     else
                     {
-                        double limit = Math.Pow(2, 8 * Math.Min(width, 7) - 1);
-                        long code = (long)Math.Max(-limit, Math.Min(limit - 1, Math.Round((Sample(source, frame, i) - y[1]) / y[0] + y[2])));
-                        point = BitConverter.GetBytes(code).Take(width).ToArray();
+                        // the summary frame, after the acquired ones, is their average or upper envelope
+                        double volts = frame <= acquired ? signal(xZeros[frame - 1] + i * xIncrement)
+                            : envelope ? xZeros.Max(x => signal(x + i * xIncrement)) : xZeros.Average(x => signal(x + i * xIncrement));
+                        if (floats)
+                            point = size == 8 ? BitConverter.GetBytes(volts) : BitConverter.GetBytes((float)volts);
+                        else
+                            point = BitConverter.GetBytes((long)Math.Max(-limit, Math.Min(limit - 1, Math.Round((volts - y[1]) / y[0] + y[2]))));
                     }
                     if (msb)
-                        Array.Reverse(point);
-                    data.Write(point, 0, point.Length);
+                        Array.Reverse(point, 0, size);
+                    Array.Copy(point, 0, data, i * size, size);
                 }
-                blocks.Add(data.ToArray());
+                blocks.Add(data);
             }
             if (Is5k7k70k)
                 blocks = new List<byte[]> { blocks.SelectMany(b => b).ToArray() };
@@ -230,8 +232,10 @@ namespace ScopeStandIn
             if (!HasAnalogSource(source) || type.StartsWith("NON"))
                 return NoValue;
             double[] v = new double[RecordLength];
+            double start = RecordStart, xIncrement = XIncrement;
+            Func<double, double> signal = Signal(source);
             for (long i = 0; i < v.Length; i++)
-                v[i] = Volts(source, RecordStart + i * XIncrement);
+                v[i] = signal(start + i * xIncrement);
             double max = v.Max(), min = v.Min();
             if (type.StartsWith("FREQ") || type.StartsWith("PERI"))
             {
@@ -239,7 +243,7 @@ namespace ScopeStandIn
                 List<double> rising = new List<double>();
                 for (long i = 1; i < v.Length; i++)
                     if (v[i - 1] < mid && v[i] >= mid)
-                        rising.Add(RecordStart + (i - 1 + (mid - v[i - 1]) / (v[i] - v[i - 1])) * XIncrement);
+                        rising.Add(start + (i - 1 + (mid - v[i - 1]) / (v[i] - v[i - 1])) * xIncrement);
                 if (rising.Count < 2)
                     return NoValue;
                 double period = (rising.Last() - rising.First()) / (rising.Count - 1);
