@@ -41,34 +41,11 @@ namespace Zalrotor.Oscilloscope
             return capabilities;
         }
 
-        // The 2000 family reports its record length as HORizontal:RECOrdlength, so the base class hands this query over.
+        // The base class hands analog waveforms over to this override; the 2000 family
+        // answers the query for them as it does for digital waveforms.
         protected override HorizontalScaling QueryOutputWaveformHorizontalScaling(WaveformType wfmType)
         {
-            double xinc, xzero, hdelay, hposition;
-            long recordLength, pt_off;
-
-            _vi.FormattedIO.WriteLine("HOR:RECO?");
-            long.TryParse(_vi.FormattedIO.ReadString(), out recordLength);
-
-            _vi.FormattedIO.WriteLine("HOR:DEL:TIM?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out hdelay);
-
-            _vi.FormattedIO.WriteLine("HOR:POS?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out hposition);
-
-            _vi.FormattedIO.WriteLine("WFMO:XINcr?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out xinc);
-
-            _vi.FormattedIO.WriteLine("WFMO:XZEro?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out xzero);
-
-            _vi.FormattedIO.WriteLine("WFMO:XUNit?");
-            string xunits = _vi.FormattedIO.ReadString().Trim();
-
-            _vi.FormattedIO.WriteLine("WFMO:PT_OFF?");
-            long.TryParse(_vi.FormattedIO.ReadString(), out pt_off);
-
-            return new HorizontalScaling(xinc, xzero, xunits, pt_off, hposition, hdelay, recordLength);
+            return base.QueryOutputWaveformHorizontalScaling(WaveformType.Digital);
         }
 
         public void AbortAsyncOperation(IAsyncResult ar)
