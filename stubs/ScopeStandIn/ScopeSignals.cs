@@ -147,7 +147,7 @@ namespace ScopeStandIn
             }
         }
 
-        /// <summary>CURVE?: a definite block per frame, or one block holding all frames on the 5K/7K/70K.</summary>
+        /// <summary>CURVE?: a definite block per frame, or one block holding all frames on the 5K/7K/70K; ASCII as numbers.</summary>
         private byte[] Curve()
         {
             string source = Get("DAT:SOU");
@@ -164,6 +164,8 @@ namespace ScopeStandIn
             double[] xZeros = Enumerable.Range(1, acquired).Select(FrameXZero).ToArray();
             bool envelope = Get("HOR:FAST:SUMF").StartsWith("ENV");
             Func<double, double> signal = digital ? null : Signal(source);
+            bool ascii = Get("DAT:ENC") == "ASCII";
+            List<string> numbers = new List<string>();
             List<byte[]> blocks = new List<byte[]>();
             foreach (int frame in Frames)
             {
@@ -171,24 +173,30 @@ namespace ScopeStandIn
                 for (long i = 0; i < count; i++)
                 {
                     byte[] point;
+                    long code;
                     if (digital)
-                        point = BitConverter.GetBytes(DigitalWord(source, xZeros[frame - 1] + i * xIncrement));
+                        point = BitConverter.GetBytes(code = (long)DigitalWord(source, xZeros[frame - 1] + i * xIncrement));
                     else
                     {
                         // the summary frame, after the acquired ones, is their average or upper envelope
                         double volts = frame <= acquired ? signal(xZeros[frame - 1] + i * xIncrement)
                             : envelope ? xZeros.Max(x => signal(x + i * xIncrement)) : xZeros.Average(x => signal(x + i * xIncrement));
+                        code = (long)Math.Max(-limit, Math.Min(limit - 1, Math.Round((volts - y[1]) / y[0] + y[2])));
                         if (floats)
                             point = size == 8 ? BitConverter.GetBytes(volts) : BitConverter.GetBytes((float)volts);
                         else
-                            point = BitConverter.GetBytes((long)Math.Max(-limit, Math.Min(limit - 1, Math.Round((volts - y[1]) / y[0] + y[2]))));
+                            point = BitConverter.GetBytes(code);
                     }
+                    if (ascii)
+                        numbers.Add(code.ToString(Inv));
                     if (msb)
                         Array.Reverse(point, 0, size);
                     Array.Copy(point, 0, data, i * size, size);
                 }
                 blocks.Add(data);
             }
+            if (ascii)
+                return Text(string.Join(",", numbers));
             if (Is5k7k70k)
                 blocks = new List<byte[]> { blocks.SelectMany(b => b).ToArray() };
             List<byte> reply = new List<byte>();
