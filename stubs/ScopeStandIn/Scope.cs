@@ -134,7 +134,7 @@ namespace ScopeStandIn
             Match m = Regex.Match(source, @"^(CH|MATH|REF)(\d*|[A-D])$");
             if (!m.Success)
                 return Model.StartsWith("MDO") && (source == "RF_AMP" || source == "RF_FREQ" || source == "RF_PHAS");
-            int n = m.Groups[2].Value == "" ? 1 : char.IsLetter(m.Groups[2].Value[0]) ? m.Groups[2].Value[0] - 'A' + 1 : int.Parse(m.Groups[2].Value);
+            int n = SourceNumber(m.Groups[2].Value);
             bool lettered = m.Groups[2].Value.Length == 1 && char.IsLetter(m.Groups[2].Value[0]);
             switch (m.Groups[1].Value)
             {
@@ -142,6 +142,12 @@ namespace ScopeStandIn
                 case "MATH": return !lettered && n >= 1 && n <= MathCount;
                 default: return m.Groups[2].Value != "" && lettered == (Series == DorteVelSeries.TK2XX1K2K) && n >= 1 && n <= RefCount;
             }
+        }
+
+        /// <summary>The number of a source from its suffix: none is 1, REFA..REFD are 1..4.</summary>
+        private static int SourceNumber(string suffix)
+        {
+            return suffix == "" ? 1 : char.IsLetter(suffix[0]) ? suffix[0] - 'A' + 1 : int.Parse(suffix);
         }
 
         private bool IsDigitalSource(string source)

@@ -35,7 +35,7 @@ namespace ScopeStandIn
         private Func<double, double> Signal(string source)
         {
             Match m = Regex.Match(source, @"^(CH|MATH|REF|RF_)(\d*|[A-D])");
-            int n = m.Groups[2].Value == "" ? 1 : char.IsLetter(m.Groups[2].Value[0]) ? m.Groups[2].Value[0] - 'A' + 1 : int.Parse(m.Groups[2].Value);
+            int n = SourceNumber(m.Groups[2].Value);
             switch (m.Groups[1].Value)
             {
                 case "CH": return t => Channel(n, t);
