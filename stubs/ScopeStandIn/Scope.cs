@@ -28,6 +28,8 @@ namespace ScopeStandIn
             "NUMCHANnels NUMREFS NUMMEAS FASTframe LENgth SUMFrame SIXteenbit TIMEStamp ALL FRAMESTARt FRAMESTOP " +
             "RESOlution COMPosition AVAILable LICENSE APPID").Split(' ');
 
+        private static readonly string[] ShortForms = Mnemonics.Select(m => new string(m.TakeWhile(c => !char.IsLower(c)).ToArray())).ToArray();
+
         private readonly object _sync = new object();
         private readonly Dictionary<string, string> _settings = new Dictionary<string, string>();
         private readonly List<string> _events = new List<string>();
@@ -240,10 +242,10 @@ namespace ScopeStandIn
             {
                 Match m = Regex.Match(tokens[i], @"^(.*?)(\d*)$");
                 string name = m.Groups[1].Value;
-                foreach (string mnemonic in Mnemonics)
+                for (int j = 0; j < Mnemonics.Length; j++)
                 {
-                    string shortForm = new string(mnemonic.TakeWhile(c => !char.IsLower(c)).ToArray());
-                    if (name.StartsWith(shortForm) && mnemonic.ToUpperInvariant().StartsWith(name))
+                    string shortForm = ShortForms[j];
+                    if (name.StartsWith(shortForm) && Mnemonics[j].ToUpperInvariant().StartsWith(name))
                     {
                         tokens[i] = (shortForm == "WFMP" ? "WFMO" : shortForm) + m.Groups[2].Value;
                         break;
