@@ -293,6 +293,9 @@ namespace Zalrotor.Oscilloscope
                     {
                     }
                 }
+                //no answer to any retry: the identification timed out
+                if (!found)
+                    throw;
             }
 
       
@@ -335,7 +338,16 @@ namespace Zalrotor.Oscilloscope
         public static DorteVelDriver OpenSession(string resourceName, bool clearInterface = true)
         {
             IMessageBasedSession vi = GlobalResourceManager.Open(resourceName) as IMessageBasedSession;
-            return OpenSession(vi, clearInterface);
+            try
+            {
+                return OpenSession(vi, clearInterface);
+            }
+            catch
+            {
+                //the session was opened here, so it is closed here when no driver takes it
+                vi.Dispose();
+                throw;
+            }
         }
         /// <summary>
         /// Open a session based off of a preexisting session.
@@ -558,16 +570,16 @@ namespace Zalrotor.Oscilloscope
             }
 
             _vi.FormattedIO.WriteLine("HOR:DEL:TIM?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out hdelay);
+            double.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hdelay);
 
             _vi.FormattedIO.WriteLine("HOR:POS?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out hposition);
+            double.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hposition);
 
             _vi.FormattedIO.WriteLine("WFMO:XINcr?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out xinc);
+            double.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out xinc);
 
             _vi.FormattedIO.WriteLine("WFMO:XZEro?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out xzero);
+            double.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out xzero);
 
             _vi.FormattedIO.WriteLine("WFMO:XUNit?");
             xunits = _vi.FormattedIO.ReadString().Trim();
@@ -591,15 +603,15 @@ namespace Zalrotor.Oscilloscope
             _vi.FormattedIO.WriteLine("WFMO:YMUlt?");
             string yunit;
             float ymult;
-            float.TryParse(_vi.FormattedIO.ReadString(), out ymult);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ymult);
 
             _vi.FormattedIO.WriteLine("WFMO:YZEro?");
             float yzero;
-            float.TryParse(_vi.FormattedIO.ReadString(), out yzero);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yzero);
 
             _vi.FormattedIO.WriteLine("WFMO:YOFf?");
             float yoff;
-            float.TryParse(_vi.FormattedIO.ReadString(), out yoff);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yoff);
 
             _vi.FormattedIO.WriteLine("WFMO:YUNit?");
             yunit = _vi.FormattedIO.ReadString();
@@ -611,33 +623,33 @@ namespace Zalrotor.Oscilloscope
             if (dataSource.ToLower().Contains("math") || dataSource.ToLower().Contains("ref"))
             {
                 _vi.FormattedIO.WriteLine(dataSource + ":VERT:POS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out vpos);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vpos);
 
                 _vi.FormattedIO.WriteLine(dataSource + ":VERT:SCA?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out vscale);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
 
                 voffset = 0.0f;
             }
             else if (dataSource.ToLower().Contains("rf"))
             {
                 _vi.FormattedIO.WriteLine("RF:" + dataSource + ":VERT:POS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out vpos);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vpos);
 
                 _vi.FormattedIO.WriteLine("RF:" + dataSource + ":VERT:SCA?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out vscale);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
 
                 voffset = 0.0f;
             }
             else
             {
                 _vi.FormattedIO.WriteLine(dataSource + ":POS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out vpos);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vpos);
 
                 _vi.FormattedIO.WriteLine(dataSource + ":SCA?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out vscale);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
 
                 _vi.FormattedIO.WriteLine(dataSource + ":OFFS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out voffset);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out voffset);
             }
 
             return new VerticalScale(fmt, ymult, yzero, yoff, yunit, vscale, vpos, voffset);
@@ -1290,9 +1302,8 @@ namespace Zalrotor.Oscilloscope
                 //send a newline out the MAV queue immediately
                 _vi.FormattedIO.WriteLine();
                 ClearInterface();
-                //if we timeout from exception, return null for voltage buffer so that the client code
-                //can be notified.
-                voltageBuffer = null;
+                //pass the timeout on so that the client code is notified.
+                throw;
             }
             catch (Exception e)
             {
@@ -2628,7 +2639,7 @@ namespace Zalrotor.Oscilloscope
             {
                 _vi.FormattedIO.WriteLine(String.Format("{0}:PRObe:GAIN?", dataSource));
                 float probeAtt;
-                float.TryParse(_vi.RawIO.ReadString(), out probeAtt);
+                float.TryParse(_vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out probeAtt);
                 return (1f/Math.Abs(probeAtt));
             }
             return (float.NaN);
@@ -2753,6 +2764,8 @@ namespace Zalrotor.Oscilloscope
                 int eventStatus;
 
                 List<DorteVelError> errs = QueryError(out eventStatus);
+                if (errs == null || errs.Count == 0)
+                    throw;
 
                 DorteVelError firstErr = errs[0];
 
@@ -2764,7 +2777,7 @@ namespace Zalrotor.Oscilloscope
             //assign the members that have to do with digital bit info, like name,
             //and threshold.
             retVal.SourceName = String.Format("D{0:d}", bit);
-            retVal.Threshold = float.Parse(splits[0]);
+            retVal.Threshold = float.Parse(splits[0], DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider);
             retVal.Label = splits[1].Trim(new char[] { '"' });
 
             //get the enabled and disabled staet

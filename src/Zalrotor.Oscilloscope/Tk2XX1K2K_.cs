@@ -34,7 +34,7 @@ namespace Zalrotor.Oscilloscope
 
             if (!this.Identification.Model.Contains("-EDU")) {
                 this._vi.FormattedIO.WriteLine("HOR:DEL?");
-                double.TryParse(this._vi.FormattedIO.ReadString(), out hdelay);
+                double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hdelay);
             }
             else {
                 hdelay = 0;
@@ -43,13 +43,13 @@ namespace Zalrotor.Oscilloscope
             #endregion
 
             this._vi.FormattedIO.WriteLine("HOR:POS?");
-            double.TryParse(this._vi.FormattedIO.ReadString(), out hpos);
+            double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hpos);
 
             this._vi.FormattedIO.WriteLine("WFMP:XIN?");
-            double.TryParse(this._vi.FormattedIO.ReadString(), out hscale);
+            double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hscale);
 
             this._vi.FormattedIO.WriteLine("WFMP:XZE?");
-            double.TryParse(this._vi.FormattedIO.ReadString(), out hoffset);
+            double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hoffset);
 
             this._vi.FormattedIO.WriteLine("WFMP:XUN?");
             stringin = this._vi.FormattedIO.ReadString();
@@ -70,23 +70,23 @@ namespace Zalrotor.Oscilloscope
             string format = this._vi.FormattedIO.ReadString().Trim();
 
             this._vi.FormattedIO.WriteLine("WFMP:YMU?");
-            float.TryParse(this._vi.FormattedIO.ReadString(), out yscale);
+            float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yscale);
 
             this._vi.FormattedIO.WriteLine("WFMP:YZE?");
-            float.TryParse(this._vi.FormattedIO.ReadString(), out yzero);
+            float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yzero);
 
             this._vi.FormattedIO.WriteLine("WFMP:YOF?");
-            float.TryParse(this._vi.FormattedIO.ReadString(), out yoff);
+            float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yoff);
 
             this._vi.FormattedIO.WriteLine("WFMP:YUN?");
             strin = this._vi.FormattedIO.ReadString();
 
             if (dataSource.ToLower().Contains("math")) {
                 this._vi.FormattedIO.WriteLine(dataSource + ":VERT:POS?");
-                float.TryParse(this._vi.FormattedIO.ReadString(), out ypos);
+                float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ypos);
 
                 this._vi.FormattedIO.WriteLine(dataSource + ":VERT:SCA?");
-                float.TryParse(this._vi.FormattedIO.ReadString(), out ycon);
+                float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ycon);
             }
             else if (dataSource.ToLower().Contains("ref")) {
                 ypos = yoff;
@@ -94,10 +94,10 @@ namespace Zalrotor.Oscilloscope
             }
             else {
                 this._vi.FormattedIO.WriteLine(dataSource + ":POS?");
-                float.TryParse(this._vi.FormattedIO.ReadString(), out ypos);
+                float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ypos);
 
                 this._vi.FormattedIO.WriteLine(dataSource + ":SCA?");
-                float.TryParse(this._vi.FormattedIO.ReadString(), out ycon);
+                float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ycon);
             }
 
             fin = 0F;
@@ -415,7 +415,7 @@ namespace Zalrotor.Oscilloscope
             if (dataSource.ToLower().Contains("ch")) {
                 this._vi.FormattedIO.WriteLine(string.Format("{0}:PRObe?", dataSource));
                 float probeAttenuation;
-                float.TryParse(this._vi.RawIO.ReadString(), out probeAttenuation);
+                float.TryParse(this._vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out probeAttenuation);
                 return probeAttenuation;
             }
             else

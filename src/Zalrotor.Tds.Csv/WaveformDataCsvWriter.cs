@@ -234,7 +234,7 @@ namespace Zalrotor.Oscilloscope.Data
 
             if (_fastFrameSets.Count > 0)
             {
-                DateTime dateSaved = DateTime.Now;
+                DateTime dateSaved = fileTimeStamp;
                 if (this.WriteFramesToSeparateFiles)
                 {
                     writeFastFrameSetsToMultipleCSV(filename, dateSaved);
@@ -824,7 +824,7 @@ namespace Zalrotor.Oscilloscope.Data
                             foreach (DigitalWaveform waveform in _digitalWaveforms)
                             {
                                 sb.Append(waveform.Horizontal[count].ToString(floatPtFormat, FormatProvider));
-                                for (int i = waveform.SignalCount - 1; i >= 0; i--)
+                                for (int i = 0; i < waveform.SignalCount; i++)
                                 {
                                     sb.Append(",");
                                     sb.Append(waveform.Signals[i][count]);
@@ -882,9 +882,9 @@ namespace Zalrotor.Oscilloscope.Data
                 {
                     writer.AddAnalogWaveform(_fastFrameSets[j][i]);
                 }
-                string newFilename = string.Format("{0}{1}{2}_frame_{3:d5}{4}",
-                                                    dir, Path.DirectorySeparatorChar, filenameNoExtension,
-                                                    i, ext);
+                string newFilename = Path.Combine(dir, string.Format("{0}_frame_{1:d5}{2}",
+                                                    filenameNoExtension,
+                                                    i, ext));
                 writer.WriteCsv(newFilename, fileTimeStamp);
                 writer.Clear();
                 WriteCsvProgressUpdate?.Invoke(this, new WriteCsvProgressEventArgs(i*100 / _fastFrameSets[0].FrameCount));

@@ -203,13 +203,13 @@ namespace Zalrotor.Oscilloscope
             filename = _vi.RawIO.ReadString();
             _vi.FormattedIO.WriteLine(":HARDCopy:FILEName \"C:\\temp\\temp.png\";");
             OnDataTransferProgress(new DataTransferProgressEventArgs(5));
+            int origTimeoutMilliseconds = _vi.TimeoutMilliseconds;
             try
             {
                 _vi.FormattedIO.WriteLine(":HARDCopy STARt;*WAI");
                 _vi.FormattedIO.WriteLine("*OPC?");
                 _vi.RawIO.ReadString(); // dummy read
                 _vi.FormattedIO.WriteLine(":FILESystem:READFile \"C:\\temp\\temp.png\";");
-                int origTimeoutMilliseconds = _vi.TimeoutMilliseconds;
                 _vi.TimeoutMilliseconds = 5000;
                 bitmapData = _vi.RawIO.Read(5242880);
                 _vi.TimeoutMilliseconds = origTimeoutMilliseconds;
@@ -218,6 +218,7 @@ namespace Zalrotor.Oscilloscope
             }
             catch (IOTimeoutException)
             {
+                _vi.TimeoutMilliseconds = origTimeoutMilliseconds;
                 if (Identification.Series == DorteVelSeries.TKTDS5K)
                 {
                     errorMessage = "Operation timed out while trying to save/fetch screenshot.\r\n\r\nNote: This can often be caused by an active VNC connection to the remote instrument.  Close any open VNC connections and try again.";
@@ -397,8 +398,12 @@ namespace Zalrotor.Oscilloscope
             {
                 _vi.FormattedIO.WriteLine();
                 ClearInterface();
+                throw;
             }
-            _vi.TimeoutMilliseconds = origTimeoutMilliseconds;
+            finally
+            {
+                _vi.TimeoutMilliseconds = origTimeoutMilliseconds;
+            }
             CheckForInstrumentErrors();
             OnDataTransferProgress(new DataTransferProgressEventArgs(100));
             CheckAbortAnalogWaveform();
@@ -581,7 +586,7 @@ namespace Zalrotor.Oscilloscope
                 for (int i = 0; i < numFrames; i++)
                 {
                     double.TryParse(zerosAll[i].Substring(zerosAll[i].IndexOf(':') + 1)
-                    .Trim(new char[] { ' ', '\r', '\n', '\t', '"' }), out retVal);
+                    .Trim(new char[] { ' ', '\r', '\n', '\t', '"' }), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out retVal);
                     zeros[i] = retVal;
                 }
             }
@@ -730,7 +735,7 @@ namespace Zalrotor.Oscilloscope
                 ddsd.Label = _vi.RawIO.ReadString().Trim();
 
                 _vi.FormattedIO.WriteLine(string.Format("D{0:d}:THRESHold?", CH));
-                float.TryParse(_vi.RawIO.ReadString(), out ddsd.Threshold);
+                float.TryParse(_vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ddsd.Threshold);
 
                 _vi.FormattedIO.WriteLine(string.Format("SEL:D{0:d}?", CH));
                 string result = _vi.FormattedIO.ReadString().Trim();
@@ -789,7 +794,7 @@ namespace Zalrotor.Oscilloscope
             List<DigitalWaveform> digitalWaveForms = new List<DigitalWaveform>(1);
             DigitalWaveform digitalWaveform = new DigitalWaveform("DIGITALALL", this.Identification, horizontalScale);
 
-            for (int bit = 15; bit >= 0; bit--)
+            for (int bit = 0; bit <= 15; bit++)
             {
                 DigitalSignal digitalSignal = new DigitalSignal(DigitalData.QueryDigitalDataSourceDescriptor(0, bit), horizontalScale.RecordLength);
                 digitalWaveform.AddDigitalSignal(digitalSignal);
@@ -798,7 +803,7 @@ namespace Zalrotor.Oscilloscope
             digitalWaveform.SetDataFromPackedBits(0, ui16, horizontalScale.RecordLength);
 
             StringBuilder sb = new StringBuilder(32);
-            sb.Append("SEL:CH1?;");
+            sb.Append("SEL:CH1?");
             for (int CH = 2; CH <= Capabilities.NumAnalogChannels; CH++)
             {
                 sb.AppendFormat(";CH{0:d}?", CH);

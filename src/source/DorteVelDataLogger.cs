@@ -656,7 +656,7 @@ namespace Zalrotor.Oscilloscope.Data
 
         private void logFileWriteLine(string value, DateTime timestamp)
         {
-            logFileWriteLine(String.Format("{0:MM/dd/yyyy hh:mm:ss.fff}  {1}", timestamp, value));
+            logFileWriteLine(String.Format("{0:MM/dd/yyyy HH:mm:ss.fff}  {1}", timestamp, value));
         }
 
         void DataLoggingThread()
@@ -777,6 +777,10 @@ namespace Zalrotor.Oscilloscope.Data
                         case SaveOnEventStatus.Waiting:
                             Thread.Sleep(100);
                             logFileFlush();
+                            // The date and time stop conditions are also reached while no save event occurs.
+                            stopListedDateTimeReached = _StopCondition == DataLoggerStopCondition.DateTime && DateTime.Now >= _StopAfterDateTime;
+                            stopAfterDurationReached = _StopCondition == DataLoggerStopCondition.TimeElapsed && DateTime.Now - logStartDateTime > _StopAfterDuration;
+                            shouldStop = stopListedDateTimeReached || stopAfterDurationReached;
                             continue;
                         default:
                             continue;
@@ -1001,6 +1005,7 @@ namespace Zalrotor.Oscilloscope.Data
                     measurementWriter.Close();
                 }
                 logFileClose();
+                _dataLogRunning = false;
                 
             }
             if (DataLoggerStopped != null)

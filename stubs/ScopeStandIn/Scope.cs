@@ -46,6 +46,9 @@ namespace ScopeStandIn
         public int DigitalBits { get; private set; }
         public string Identification { get { return "ZALROTOR," + Model + ",C010001,FV:1.0.0"; } }
 
+        /// <summary>The settings key of a message left unanswered, as by a scope that hangs on it; tests set it.</summary>
+        public string Unanswered { get; set; }
+
         public Scope(string model)
         {
             Model = model;
@@ -185,6 +188,8 @@ namespace ScopeStandIn
                     }
                     bool query = header.EndsWith("?");
                     string key = Canonical(header.TrimEnd('?'));
+                    if (key == Unanswered)
+                        continue;
                     byte[] reply;
                     if (query)
                     {

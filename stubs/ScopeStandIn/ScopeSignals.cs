@@ -147,14 +147,14 @@ namespace ScopeStandIn
             }
         }
 
-        /// <summary>CURVE?: a definite block per frame, or one block holding all frames on the 5K/7K/70K; ASCII as numbers.</summary>
+        /// <summary>CURVE?: a definite block per frame, or one block holding all frames on the 5K/7K/70K; floats single precision; ASCII as numbers.</summary>
         private byte[] Curve()
         {
             string source = Get("DAT:SOU");
             int width = (int)GetNumber("DAT:WID");
             bool digital = IsDigitalSource(source);
             bool floats = IsFloatEncoding && !digital;
-            int size = floats ? (width == 8 ? 8 : 4) : width;
+            int size = floats ? 4 : width;
             bool msb = Get("WFMO:BYT_O") == "MSB";
             double[] y = YCoefficients();
             double limit = Math.Pow(2, 8 * Math.Min(width, 7) - 1);
@@ -183,7 +183,7 @@ namespace ScopeStandIn
                             : envelope ? xZeros.Max(x => signal(x + i * xIncrement)) : xZeros.Average(x => signal(x + i * xIncrement));
                         code = (long)Math.Max(-limit, Math.Min(limit - 1, Math.Round((volts - y[1]) / y[0] + y[2])));
                         if (floats)
-                            point = size == 8 ? BitConverter.GetBytes(volts) : BitConverter.GetBytes((float)volts);
+                            point = BitConverter.GetBytes((float)volts);
                         else
                             point = BitConverter.GetBytes(code);
                     }

@@ -115,6 +115,21 @@ namespace Zalrotor.Oscilloscope.Tests
         }
 
         [Fact]
+        public void HardCopyThatTimesOutReleasesTheScope()
+        {
+            using (StandIn standIn = new StandIn("TBS2104"))
+            {
+                standIn.Server.Scope.Unanswered = "HARDC";
+                Assert.Throws<Ivi.Visa.IOTimeoutException>(() => standIn.Scope.HardCopy.FetchHardCopy(false));
+                standIn.Server.Scope.Unanswered = null;
+
+                // the lock is released, so another session fetches its own hard copy
+                using (DorteVelDriver other = DorteVelDriver.OpenSession(standIn.Server.ResourceName))
+                    Assert.NotNull(other.HardCopy.FetchHardCopy(false));
+            }
+        }
+
+        [Fact]
         public void AnalogSourcesAndWaveform()
         {
             using (StandIn standIn = new StandIn("TDS 2024B"))
@@ -130,6 +145,40 @@ namespace Zalrotor.Oscilloscope.Tests
                 AnalogWaveform downSampled = waveform.GetDownSampledWaveform(500);
                 Assert.Equal(500, downSampled.Horizontal.RecordLength);
                 Assert.Equal(waveform[10], downSampled[2]);
+            }
+        }
+
+        [Fact]
+        public void AnalogWaveformUnderACommaDecimalCulture()
+        {
+            using (StandIn standIn = new StandIn("TDS 2024B"))
+                StandIn.InCulture("de-DE", () => StandIn.AssertCh1(standIn.Scope.AnalogData.FetchAnalogWaveform("CH1"), 0.011));
+        }
+
+        [Fact]
+        public void MathWaveformComesInSinglePrecision()
+        {
+            using (StandIn standIn = new StandIn("MSO58"))
+            {
+                AnalogWaveform ch1 = standIn.Scope.AnalogData.FetchAnalogWaveform("CH1");
+                AnalogWaveform ch2 = standIn.Scope.AnalogData.FetchAnalogWaveform("CH2");
+                AnalogWaveform math = standIn.Scope.AnalogData.FetchAnalogWaveform("MATH1");
+                for (long i = 0; i < math.Horizontal.RecordLength; i += 13)
+                    Assert.InRange(math[i] - ch1[i] - ch2[i], -0.02, 0.02);
+            }
+        }
+
+        [Theory]
+        [InlineData("DPO7054")]
+        [InlineData("MSO58")]
+        public void CurveThatTimesOutIsRaised(string model)
+        {
+            using (StandIn standIn = new StandIn(model))
+            {
+                standIn.Server.Scope.Unanswered = "CURV";
+                Assert.Throws<Ivi.Visa.IOTimeoutException>(() => standIn.Scope.AnalogData.FetchAnalogWaveform("CH1"));
+                standIn.Server.Scope.Unanswered = null;
+                StandIn.AssertCh1(standIn.Scope.AnalogData.FetchAnalogWaveform("CH1"), 0.011);
             }
         }
 
@@ -150,6 +199,34 @@ namespace Zalrotor.Oscilloscope.Tests
                     Assert.Equal(counter & 1, waveform[0, i]);
                     Assert.Equal((counter >> 3) & 1, waveform[3, i]);
                     Assert.Equal(1 - (counter & 1), waveform[8, i]);
+                }
+            }
+        }
+
+        [Fact]
+        public void DigitalSignalsKeepTheirNamesInTheCsv()
+        {
+            using (StandIn standIn = new StandIn("MSO2024B"))
+            {
+                standIn.Scope.SendSetup(":SEL:D0 1");
+                DigitalWaveform waveform = standIn.Scope.DigitalData.FetchDigitalWaveforms().Single();
+                Assert.Equal(Enumerable.Range(0, 16).Select(bit => "D" + bit), waveform.Signals.Select(s => s.SignalDescription.SourceName));
+
+                string path = Path.Combine(StandIn.NewDirectory(), "digital.csv");
+                using (WaveformDataCsvWriter writer = new WaveformDataCsvWriter())
+                {
+                    writer.AddDigitalWaveform(waveform);
+                    writer.WriteCsv(path, DateTime.Now);
+                }
+                string[] lines = File.ReadAllLines(path);
+                int header = Array.FindIndex(lines, line => line.StartsWith("TIME,"));
+                int d0 = Array.IndexOf(lines[header].Split(','), "D0"), d9 = Array.IndexOf(lines[header].Split(','), "D9");
+                for (int row = header + 3; row < lines.Length; row += 25)
+                {
+                    string[] values = lines[row].Split(',');
+                    long counter = (long)Math.Floor(double.Parse(values[0], CultureInfo.InvariantCulture) / 1e-5);
+                    Assert.Equal((counter & 1).ToString(), values[d0]);
+                    Assert.Equal((1 - ((counter >> 1) & 1)).ToString(), values[d9]);
                 }
             }
         }
@@ -175,6 +252,32 @@ namespace Zalrotor.Oscilloscope.Tests
                 Assert.True(set.SummaryFrame.IsSummaryFrame);
                 for (long i = 0; i < set.FrameSize; i += 97)
                     Assert.InRange(set.SummaryFrame[i] - (set[0][i] + set[1][i] + set[2][i]) / 3, -0.011, 0.011);
+            }
+        }
+
+        [Fact]
+        public void FastFrameFilesGoBesideAFilenameWithNoFolder()
+        {
+            using (StandIn standIn = new StandIn("TDS5054B"))
+            {
+                standIn.Scope.SendSetup(":HOR:FAST:STATE 1;:HOR:FAST:COUN 2");
+                FastFrameSet set = standIn.Scope.FastFrameData.FetchFastFrameSet("CH1");
+                string directory = StandIn.NewDirectory(), working = Environment.CurrentDirectory;
+                try
+                {
+                    Environment.CurrentDirectory = directory;
+                    using (WaveformDataCsvWriter writer = new WaveformDataCsvWriter())
+                    {
+                        writer.AddFastFrameSet(set);
+                        writer.WriteCsv("frames.csv", DateTime.Now);
+                    }
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = working;
+                }
+                Assert.True(File.Exists(Path.Combine(directory, "frames_frame_00000.csv")));
+                Assert.True(File.Exists(Path.Combine(directory, "frames_frame_00001.csv")));
             }
         }
 
@@ -233,10 +336,31 @@ namespace Zalrotor.Oscilloscope.Tests
                 {
                     writer.WriteMeasurementValues(measurements, new DateTime(2026, 12, 10, 9, 30, 0));
                     writer.WriteMeasurementValues(measurements, new DateTime(2026, 12, 10, 9, 31, 0));
+                    writer.WriteMeasurementValues(measurements, new DateTime(2026, 12, 10, 21, 31, 0));
                 }
                 string[] log = File.ReadAllLines(Path.Combine(directory, "log.csv"));
                 Assert.Equal(",Type,FREQUENCY,,,,,,Type,AMPLITUDE,,,,,", log[0]);
                 Assert.Equal("12/10/2026 09:31:00,1000,,,,,0,,2,,,,,0", log[7]);
+                Assert.StartsWith("12/10/2026 21:31:00,", log[8]);
+            }
+        }
+
+        [Fact]
+        public void MeasurementCsvUnderACommaDecimalCulture()
+        {
+            using (StandIn standIn = new StandIn("TDS 3054B"))
+            {
+                standIn.Scope.SendSetup(":MEASU:MEAS2:TYPE PERIOD");
+                ICollection<DorteVelMeasurementData> measurements = standIn.Scope.MeasurementData.FetchMeasurementData();
+                string directory = StandIn.NewDirectory();
+                StandIn.InCulture("de-DE", () =>
+                {
+                    MeasurementDataCsvWriter.WriteMeasurementDataToCsv(measurements, Path.Combine(directory, "once.csv"));
+                    using (MeasurementDataCsvWriter writer = new MeasurementDataCsvWriter(Path.Combine(directory, "log.csv")))
+                        writer.WriteMeasurementValues(measurements, new DateTime(2026, 12, 10, 9, 30, 0));
+                });
+                Assert.StartsWith("PERIOD,CH1,,0.001,", File.ReadAllLines(Path.Combine(directory, "once.csv"))[2]);
+                Assert.Equal(14, File.ReadAllLines(Path.Combine(directory, "log.csv"))[6].Split(',').Length);
             }
         }
 
@@ -263,6 +387,28 @@ namespace Zalrotor.Oscilloscope.Tests
                     Assert.True(File.Exists(Path.Combine(directory, file)), file);
                 Assert.Equal(8, File.ReadAllLines(Path.Combine(directory, "run_Measurements.csv")).Length);
                 Assert.Equal(DorteVelAcquisitionStopAfter.RunStop, standIn.Scope.Acquisition.StopAfter);
+
+                // stopped on its own, it is no longer running and takes new settings
+                Assert.False(logger.IsRunning);
+                logger.AcqLimit = 3;
+            }
+        }
+
+        [Fact]
+        public void DataLoggerStopsInTimeWhenTheScopeNeverTriggers()
+        {
+            using (StandIn standIn = new StandIn("TDS 2024B"))
+            {
+                DorteVelDataLogger logger = new DorteVelDataLogger(standIn.Scope)
+                {
+                    SaveOnTrigger = true, SaveLocation = StandIn.NewDirectory(), SaveBaseFilename = "run", SaveAnalogWaveforms = true,
+                    StopCondition = DataLoggerStopCondition.TimeElapsed, StopAfterTimeElapsed = TimeSpan.FromSeconds(0.5)
+                };
+                logger.AnalogDataSources.Add("CH1");
+                // once armed, the scope acquires on and on without a trigger that stops it
+                logger.DataLoggerArmed += (sender, e) => standIn.Scope.SendSetup(":ACQ:STOPA RUNSTOP");
+
+                Assert.Equal(DataLoggerStoppedReason.TimeDurationPassed, StandIn.RunLogger(logger));
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using ScopeStandIn;
@@ -30,6 +31,21 @@ namespace Zalrotor.Oscilloscope.Tests
         {
             for (long i = 0; i < waveform.Horizontal.RecordLength; i += 13)
                 Assert.InRange(waveform[i] - Math.Sin(2 * Math.PI * 1000 * waveform.XValues(i)), -tolerance, tolerance);
+        }
+
+        /// <summary>Runs the action with the current culture set to the named one, as on a PC set up for it.</summary>
+        public static void InCulture(string name, Action action)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         public static string NewDirectory()

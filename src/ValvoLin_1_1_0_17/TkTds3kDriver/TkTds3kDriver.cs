@@ -44,16 +44,16 @@ namespace Zalrotor.Oscilloscope
             long.TryParse(_vi.FormattedIO.ReadString(), out recordLen);
 
             _vi.FormattedIO.WriteLine("HOR:DEL:TIM?");  // delay
-            double.TryParse(_vi.FormattedIO.ReadString(), out delayTime);
+            double.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out delayTime);
 
             _vi.FormattedIO.WriteLine("HOR:TRIG:POS?");  // position
-            double.TryParse(_vi.FormattedIO.ReadString(), out pos);
+            double.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out pos);
 
             _vi.FormattedIO.WriteLine("WFMP:XIN?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out xIncrement);
+            double.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out xIncrement);
 
             _vi.FormattedIO.WriteLine("WFMP:XZE?");
-            double.TryParse(_vi.FormattedIO.ReadString(), out xZero);
+            double.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out xZero);
 
             _vi.FormattedIO.WriteLine("WFMP:XUN?");
             xUnits = _vi.FormattedIO.ReadString();
@@ -80,13 +80,13 @@ namespace Zalrotor.Oscilloscope
             string pt_format = _vi.FormattedIO.ReadString().Trim();
 
             _vi.FormattedIO.WriteLine("WFMP:YMU?");
-            float.TryParse(_vi.FormattedIO.ReadString(), out yMult);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yMult);
 
             _vi.FormattedIO.WriteLine("WFMP:YZE?");
-            float.TryParse(_vi.FormattedIO.ReadString(), out yZero);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yZero);
 
             _vi.FormattedIO.WriteLine("WFMP:YOF?");
-            float.TryParse(_vi.FormattedIO.ReadString(), out yOff);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yOff);
 
             _vi.FormattedIO.WriteLine("WFMP:YUN?");
             yUnits = _vi.FormattedIO.ReadString();
@@ -94,23 +94,23 @@ namespace Zalrotor.Oscilloscope
             if (dataSource.ToLower().Contains("math") || dataSource.ToLower().Contains("ref"))
             {
                 _vi.FormattedIO.WriteLine(dataSource + ":VERT:POS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out yPos);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yPos);
 
                 _vi.FormattedIO.WriteLine(dataSource + ":VERT:SCA?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out yScale);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yScale);
 
                 yOffset = 0.0f;
             }
             else
             {
                 _vi.FormattedIO.WriteLine(dataSource + ":POS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out yPos);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yPos);
 
                 _vi.FormattedIO.WriteLine(dataSource + ":SCA?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out yScale);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yScale);
 
                 _vi.FormattedIO.WriteLine(dataSource + ":OFFS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out yOffset);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yOffset);
             }
             return new VerticalScale(pt_format, yMult, yZero, yOff, yUnits, yScale, yPos, yOffset);
         }
@@ -471,7 +471,7 @@ namespace Zalrotor.Oscilloscope
             if (dataSource.ToLower().Contains("ch"))
             {
                 _vi.FormattedIO.WriteLine(string.Format("{0}:PRObe?", dataSource));
-                float.TryParse(_vi.RawIO.ReadString(), out float probeAtten);
+                float.TryParse(_vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out float probeAtten);
                 return probeAtten;
             }
             return float.NaN;

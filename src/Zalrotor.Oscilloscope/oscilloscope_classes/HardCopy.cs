@@ -57,10 +57,9 @@ namespace Zalrotor.Oscilloscope.Data
         public Image ToImage()
         {
             Image hardCopyImage;
-            using (MemoryStream mStream = new MemoryStream(_hardCopyData))
-            {
-                hardCopyImage = Image.FromStream(mStream);
-            }
+            // The image reads from its stream for as long as it lives, so the stream is left open.
+            MemoryStream mStream = new MemoryStream(_hardCopyData);
+            hardCopyImage = Image.FromStream(mStream);
             return (hardCopyImage);
         }
 
@@ -126,6 +125,7 @@ namespace Zalrotor.Oscilloscope.Data
                             break;
                     }
                 }
+                bmp.Dispose();
             }
         }
 

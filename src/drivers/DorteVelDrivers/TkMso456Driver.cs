@@ -29,13 +29,13 @@ namespace Zalrotor.Oscilloscope
             string format = _vi.FormattedIO.ReadString().Trim();
             _vi.FormattedIO.WriteLine("WFMO:YMUlt?");
             float fyMult;
-            float.TryParse(_vi.FormattedIO.ReadString(), out fyMult);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out fyMult);
             _vi.FormattedIO.WriteLine("WFMO:YZEro?");
             float fyZero;
-            float.TryParse(_vi.FormattedIO.ReadString(), out fyZero);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out fyZero);
             _vi.FormattedIO.WriteLine("WFMO:YOFf?");
             float fyOff;
-            float.TryParse(_vi.FormattedIO.ReadString(), out fyOff);
+            float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out fyOff);
             _vi.FormattedIO.WriteLine("WFMO:YUNit?");
             string yUnit;
             yUnit = _vi.FormattedIO.ReadString();
@@ -54,9 +54,9 @@ namespace Zalrotor.Oscilloscope
                 else
                 {
                     _vi.FormattedIO.WriteLine(string.Format("DIS:WAVEV1:MATH:{0}:VERT:POS?", dataSource));
-                    float.TryParse(_vi.FormattedIO.ReadString(), out vpos);
+                    float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vpos);
                     _vi.FormattedIO.WriteLine(string.Format("DIS:WAVEV1:MATH:{0}:VERT:SCA?", dataSource));
-                    float.TryParse(_vi.FormattedIO.ReadString(), out vscale);
+                    float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
                     voff = 0;
                 }
             }
@@ -64,19 +64,19 @@ namespace Zalrotor.Oscilloscope
             {
 
                 _vi.FormattedIO.WriteLine(string.Format("DIS:WAVEV1:REF:{0}:VERT:POS?", dataSource));
-                float.TryParse(_vi.FormattedIO.ReadString(), out vpos);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vpos);
                 _vi.FormattedIO.WriteLine(string.Format("DIS:WAVEV1:REF:{0}:VERT:SCA?", dataSource));
-                float.TryParse(_vi.FormattedIO.ReadString(), out vscale);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
                 voff = 0;
             }
             else
             {
                 _vi.FormattedIO.WriteLine(dataSource + ":POS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out vpos);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vpos);
                 _vi.FormattedIO.WriteLine(dataSource + ":SCA?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out vscale);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
                 _vi.FormattedIO.WriteLine(dataSource + ":OFFS?");
-                float.TryParse(_vi.FormattedIO.ReadString(), out voff);
+                float.TryParse(_vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out voff);
 
             }
 
@@ -228,6 +228,7 @@ namespace Zalrotor.Oscilloscope
                         throw new ApplicationException("Unable to complete the Hard Copy transfer.\r\n\r\nThis usually happens when there is not enough space on the scope's local disk.  Hard Copy requires saving a temporary file to the scopes local disk before the transfer can begin.\r\nIs there enough free space available on the scope?\r\n\r\nInstrument Reports:\r\n" + errs[0].Message + "\r\n",
                             new DorteVelInstrumentErrorException(count, errs));
                     }
+                    throw new DorteVelInstrumentErrorException(count, errs);
                 }
                 else
                 {
@@ -357,8 +358,8 @@ namespace Zalrotor.Oscilloscope
             if (ds.Contains("math"))
             {
                 _vi.FormattedIO.WriteLine("DAT:ENC SFP");
-                _vi.FormattedIO.WriteLine("DATA:WIDTH 8");
-                wordLen = 8;
+                _vi.FormattedIO.WriteLine("DATA:WIDTH 4");
+                wordLen = 4;
             }
             else if (ds.Contains("ref"))
             {
@@ -367,8 +368,8 @@ namespace Zalrotor.Oscilloscope
                 if (_vi.RawIO.ReadString().Trim() == "FP")
                 {
                     _vi.FormattedIO.WriteLine("DAT:ENC SFP");
-                    _vi.FormattedIO.WriteLine("DATA:WIDTH 8");
-                    wordLen = 8;
+                    _vi.FormattedIO.WriteLine("DATA:WIDTH 4");
+                    wordLen = 4;
                 }
                 else
                 {
@@ -416,6 +417,7 @@ namespace Zalrotor.Oscilloscope
             {
                 _vi.FormattedIO.WriteLine();
                 ClearInterface();
+                throw;
             }
             
             CheckForInstrumentErrors();
@@ -476,7 +478,7 @@ namespace Zalrotor.Oscilloscope
                 {
                     _vi.FormattedIO.WriteLine(string.Format("{0}:PROBEFUNC:EXTATTEN?", dataSource));
                     float atten;
-                    float.TryParse(_vi.RawIO.ReadString(), out atten);
+                    float.TryParse(_vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out atten);
                     return atten;
                 }
                 else
@@ -606,7 +608,7 @@ namespace Zalrotor.Oscilloscope
                 //split the value off the label
                 //extract the x zero and add it to the return array.
                 int colonIndex = zsts[i].IndexOf(":");
-                double.TryParse(zsts[i].Substring(colonIndex + 1), out zs[i]);
+                double.TryParse(zsts[i].Substring(colonIndex + 1), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out zs[i]);
             }
             if (summaryFrameMode != SummaryFrameMode.None)
             {
@@ -762,7 +764,7 @@ namespace Zalrotor.Oscilloscope
                     _vi.FormattedIO.WriteLine(string.Format("DCH1:D{0:d}:LAB:NAM?", i));
                     dsd.Label = _vi.RawIO.ReadString().Trim();
                     _vi.FormattedIO.WriteLine(string.Format("DCH1:D{0:d}:THRESH?", i));
-                    float.TryParse(_vi.RawIO.ReadString(), out dsd.Threshold);
+                    float.TryParse(_vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out dsd.Threshold);
                     _vi.FormattedIO.WriteLine(string.Format(":DISPLAY:WAVEVIEW1:DCH1_D{0:d}:STATE?", i));
                     enbl = _vi.FormattedIO.ReadString().Trim();
                     dsd.Enabled = (enbl.Contains("ON") || enbl.Contains("1"));
@@ -781,7 +783,7 @@ namespace Zalrotor.Oscilloscope
                         _vi.FormattedIO.WriteLine(string.Format("CH{0:d}_DALL:LABel:NAMe?", i));
                         dsd.Label = _vi.RawIO.ReadString().Trim();
                         _vi.FormattedIO.WriteLine(string.Format("DIGGRP{0:d}:THReshold?", i));
-                        float.TryParse(_vi.RawIO.ReadString(), out dsd.Threshold);
+                        float.TryParse(_vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out dsd.Threshold);
                         dataSourceDescriptors.Add(dsd);
                     }
                 }
@@ -810,7 +812,7 @@ namespace Zalrotor.Oscilloscope
                     {
                         if (r[i] == "1" || r[i] == "ON")
                         {
-                            sources.Add(string.Format("DCH1:D{0:d}", i + 1));
+                            sources.Add(string.Format("DCH1:D{0:d}", Capabilities.NumDigitalChannels - 1 - i));
                         }
                     }
                 }
@@ -865,6 +867,8 @@ namespace Zalrotor.Oscilloscope
             {
                 int cnt;
                 List<DorteVelError> errs = QueryError(out cnt);
+                if (errs == null || errs.Count == 0)
+                    throw;
                 DorteVelError err = errs[0];
                 throw new ArgumentException(err.ErrorCode.ToString() + "," + errs[0].Message, "bit");
 
@@ -876,7 +880,7 @@ namespace Zalrotor.Oscilloscope
             }
 
             data.Label = commands[0].Trim(new char[] { '"' });
-            data.Threshold = float.Parse(commands[1]);
+            data.Threshold = float.Parse(commands[1], DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider);
             data.Enabled = (commands[2] == "1");
 
             return data;
@@ -921,7 +925,7 @@ namespace Zalrotor.Oscilloscope
                 CheckAbortDigitalWaveform();
 
                 d = new DigitalWaveform("DCH1:DALL", Identification, horizonalScale);
-                for (int j = 15; j >= 0; j--)
+                for (int j = 0; j <= 15; j++)
                 {
                     var x = new DigitalSignal(DigitalData.QueryDigitalDataSourceDescriptor(1, j), horizonalScale.RecordLength);
                     d.AddDigitalSignal(x);
@@ -972,7 +976,7 @@ namespace Zalrotor.Oscilloscope
                     d = new DigitalWaveform(string.Format("CH{0:d}_DALL", i), Identification, horizonalScale);
                     _vi.FormattedIO.WriteLine(string.Format("CH{0:D}_DALL:LABel:NAMe?", i));
                     d.Label = _vi.RawIO.ReadString().Trim(new char[] { '\r', '\n', ' ', '"' });
-                    for (int j = 7; j >= 0; j--)
+                    for (int j = 0; j <= 7; j++)
                     {
                         var x = new DigitalSignal(DigitalData.QueryDigitalDataSourceDescriptor(i, j), horizonalScale.RecordLength);
                         d.AddDigitalSignal(x);

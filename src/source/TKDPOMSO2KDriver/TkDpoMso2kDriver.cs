@@ -336,7 +336,7 @@ namespace Zalrotor.Oscilloscope
                 _vi.FormattedIO.WriteLine(String.Format("D{0:d}:LABel?", i));
                 digitalSourceDescriptor.Label = _vi.RawIO.ReadString().Trim();
                 _vi.FormattedIO.WriteLine(String.Format("D{0:d}:THReshold?", i));
-                float.TryParse(_vi.RawIO.ReadString(), out digitalSourceDescriptor.Threshold);
+                float.TryParse(_vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out digitalSourceDescriptor.Threshold);
                 _vi.FormattedIO.WriteLine(String.Format("SEL:D{0:d}?", i));
                 string status = _vi.FormattedIO.ReadString().Trim();
                 digitalSourceDescriptor.Enabled = (status.Contains("ON") || status.Contains("1")) ? true : false;
@@ -395,11 +395,17 @@ namespace Zalrotor.Oscilloscope
             // The 5k series takes a lot longer than 2.5 seconds to respond, so we need to edit the timeout
             _vi.TimeoutMilliseconds = 10000; // 10 seconds
 
-            _vi.FormattedIO.WriteLine("CURVE?");
-            UInt32[] values = ReadBinaryBlockUInt32();
-
-            // Set the timeout back to what it was previously
-            _vi.TimeoutMilliseconds = oldTimeout;
+            UInt32[] values;
+            try
+            {
+                _vi.FormattedIO.WriteLine("CURVE?");
+                values = ReadBinaryBlockUInt32();
+            }
+            finally
+            {
+                // Set the timeout back to what it was previously
+                _vi.TimeoutMilliseconds = oldTimeout;
+            }
 
             CheckAbortDigitalWaveform();
 
@@ -409,7 +415,7 @@ namespace Zalrotor.Oscilloscope
             Zalrotor.Oscilloscope.Data.DigitalWaveform digitalWaveform
                 = new Zalrotor.Oscilloscope.Data.DigitalWaveform("DIGITAL", Identification, hScale);
             Zalrotor.Oscilloscope.Data.DigitalSignal digitalSignal;
-            for (int chan = 15; chan >= 0; --chan)
+            for (int chan = 0; chan <= 15; ++chan)
             {
                 // Create the new digital channel then add it to the waveform
                 digitalSignal = new Zalrotor.Oscilloscope.Data.DigitalSignal

@@ -71,42 +71,52 @@ namespace Zalrotor.Oscilloscope
         protected override byte[] FetchHardCopyData(bool inkSaver)
         {
             _vi.LockResource(2000, "DorteVelUtility");
-            OnDataTransferProgress(new DataTransferProgressEventArgs(0));
-
-            _vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver?");
-            string oldInkSaver = _vi.RawIO.ReadString().Trim();
-            if (inkSaver == true)
-            {
-                _vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver ON;");
-            }
-            else
-            {
-                _vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver OFF;");
-            }
-
-            _vi.FormattedIO.WriteLine("SAVe:IMAGe:FILEFormat?");
-            string oldFileFormat = _vi.RawIO.ReadString().Trim();
-            _vi.FormattedIO.WriteLine(":SAVe:IMAGe:FILEFormat PNG;");
-
-            OnDataTransferProgress(new DataTransferProgressEventArgs(5));
-
-            _vi.FormattedIO.WriteLine("HARDCopy STARt");
             // Save timeout
             int oldTimeout = _vi.TimeoutMilliseconds;
+            string oldInkSaver = null, oldFileFormat = null;
+            byte[] hardCopy;
+            try
+            {
+                OnDataTransferProgress(new DataTransferProgressEventArgs(0));
 
-            // Set timeout
-            _vi.TimeoutMilliseconds = 5000;
-            byte[] hardCopy = _vi.RawIO.Read(5242880);
-            // Reset timeout
-            _vi.TimeoutMilliseconds = oldTimeout;
+                _vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver?");
+                oldInkSaver = _vi.RawIO.ReadString().Trim();
+                if (inkSaver == true)
+                {
+                    _vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver ON;");
+                }
+                else
+                {
+                    _vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver OFF;");
+                }
 
-            OnDataTransferProgress(new DataTransferProgressEventArgs(95));
+                _vi.FormattedIO.WriteLine("SAVe:IMAGe:FILEFormat?");
+                oldFileFormat = _vi.RawIO.ReadString().Trim();
+                _vi.FormattedIO.WriteLine(":SAVe:IMAGe:FILEFormat PNG;");
 
-            // Restore the old value for ink saver.
-            _vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver " + oldInkSaver);
-            _vi.FormattedIO.WriteLine("SAVe:IMAGe:FILEFormat " + oldFileFormat);
+                OnDataTransferProgress(new DataTransferProgressEventArgs(5));
 
-            _vi.UnlockResource();
+                _vi.FormattedIO.WriteLine("HARDCopy STARt");
+
+                // Set timeout
+                _vi.TimeoutMilliseconds = 5000;
+                hardCopy = _vi.RawIO.Read(5242880);
+
+                OnDataTransferProgress(new DataTransferProgressEventArgs(95));
+            }
+            finally
+            {
+                // Reset timeout
+                _vi.TimeoutMilliseconds = oldTimeout;
+
+                // Restore the old value for ink saver, and the file format, once they have been read.
+                if (oldInkSaver != null)
+                    _vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver " + oldInkSaver);
+                if (oldFileFormat != null)
+                    _vi.FormattedIO.WriteLine("SAVe:IMAGe:FILEFormat " + oldFileFormat);
+
+                _vi.UnlockResource();
+            }
             OnDataTransferProgress(new DataTransferProgressEventArgs(100));
             return hardCopy;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -19,7 +20,7 @@ namespace Zalrotor.Oscilloscope.Data
 
             writer.WriteLine("Measurement,Source 1,Source 2,Value,Mean,Min,Max,StdDev,Count,Units");
             foreach (DorteVelMeasurementData target in measData)
-                writer.WriteLine($"{target.Type},{target.Source1},{target.Source2},{target.Value},{target.Mean},{target.Min},{target.Max},{target.StdDev},{target.Count},{target.Units}");
+                writer.WriteLine(FormattableString.Invariant($"{target.Type},{target.Source1},{target.Source2},{target.Value},{target.Mean},{target.Min},{target.Max},{target.StdDev},{target.Count},{target.Units}"));
 
             writer.Close();
         }
@@ -95,18 +96,18 @@ namespace Zalrotor.Oscilloscope.Data
 
             if (measData.Count != _numMeas) throw new ArgumentException("Measurement data contains the wrong number of measurements.", "measData");
 
-            string timestamp_fmt = TimestampsIncludeSubseconds ? "{0:MM/dd/yyyy hh:mm:ss.fff}," : "{0:MM/dd/yyyy hh:mm:ss},";
+            string timestamp_fmt = TimestampsIncludeSubseconds ? "{0:MM/dd/yyyy HH:mm:ss.fff}," : "{0:MM/dd/yyyy HH:mm:ss},";
 
             _sb.Clear();
             _sb.AppendFormat(timestamp_fmt, timestamp);
 
             foreach (DorteVelMeasurementData measData2 in measData)
             {
-                string mean = !double.IsNaN(measData2.Mean) ? measData2.Mean.ToString() : string.Empty;
-                string min = !double.IsNaN(measData2.Min) ? measData2.Min.ToString() : string.Empty;
-                string max = !double.IsNaN(measData2.Max) ? measData2.Max.ToString() : string.Empty;
-                string stdDev = !double.IsNaN(measData2.StdDev) ? measData2.StdDev.ToString() : string.Empty;
-                _sb.Append($"{measData2.Value},{mean},{min},{max},{stdDev},{measData2.Count},,");
+                string mean = !double.IsNaN(measData2.Mean) ? measData2.Mean.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                string min = !double.IsNaN(measData2.Min) ? measData2.Min.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                string max = !double.IsNaN(measData2.Max) ? measData2.Max.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                string stdDev = !double.IsNaN(measData2.StdDev) ? measData2.StdDev.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                _sb.Append(FormattableString.Invariant($"{measData2.Value},{mean},{min},{max},{stdDev},{measData2.Count},,"));
             }
             _sb.Remove(_sb.Length-2, 2);
             _stream.WriteLine(_sb.ToString());

@@ -248,7 +248,8 @@ namespace Zalrotor.Oscilloscope
 				string recString;
 				float probeValue;
 				recString = _vi.RawIO.ReadString();
-				float.TryParse(recString, out probeValue);
+				if (!float.TryParse(recString, DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out probeValue))
+					return float.NaN; //No gain was read
 				return 1.0f / probeValue;
 			}
 			if (dataSource.ToLower().Contains("rf_"))
@@ -258,7 +259,8 @@ namespace Zalrotor.Oscilloscope
 				string recString;
 				float probeValue;
 				recString = _vi.RawIO.ReadString();
-				float.TryParse(recString, out probeValue);
+				if (!float.TryParse(recString, DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out probeValue))
+					return float.NaN; //No gain was read
 				return 1.0f / probeValue;
 			}
 			return float.NaN; //Not supported on other sources
@@ -419,7 +421,7 @@ namespace Zalrotor.Oscilloscope
 				_vi.FormattedIO.WriteLine(string.Format("D{0:d}:LABel?", i));
 				descriptor.Label = _vi.RawIO.ReadString().Trim();
 				_vi.FormattedIO.WriteLine(string.Format("D{0:d}:THReshold?", i));
-				float.TryParse(_vi.RawIO.ReadString(), out descriptor.Threshold);
+				float.TryParse(_vi.RawIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out descriptor.Threshold);
 				_vi.FormattedIO.WriteLine(string.Format("SEL:D{0:d}?", i));
 				tmpString = _vi.FormattedIO.ReadString().Trim();
 				descriptor.Enabled = (tmpString.Contains("ON") || tmpString.Contains("1"));
@@ -484,7 +486,7 @@ namespace Zalrotor.Oscilloscope
 
 			List<Zalrotor.Oscilloscope.Data.DigitalWaveform> dWaveformList = new List<DigitalWaveform>(1);
 			Zalrotor.Oscilloscope.Data.DigitalWaveform dWaveform = new DigitalWaveform("DIGITAL", Identification, hScale);
-			for (int i = 15; i >= 0; i--)
+			for (int i = 0; i <= 15; i++)
 			{
 				Zalrotor.Oscilloscope.Data.DigitalSignal dSignal = new DigitalSignal(DigitalData.QueryDigitalDataSourceDescriptor(0, i), hScale.RecordLength);
 				dWaveform.AddDigitalSignal(dSignal);
