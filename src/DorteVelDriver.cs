@@ -110,7 +110,7 @@ namespace Zalrotor.Oscilloscope
         protected delegate AnalogWaveform FetchAnalogWaveformCaller(string dataSource);
 
         /// <summary>
-        /// A reference to the delegate used to call fetchA3AnalogWaveformAsync
+        /// A reference to the delegate used to call baseFetchAnalogWaveformAsync
         /// </summary>
         protected FetchAnalogWaveformCaller _fetchAnalogWaveformCaller;
 
@@ -120,7 +120,7 @@ namespace Zalrotor.Oscilloscope
         protected volatile Exception _fetchAnalogWaveformAsyncException;
 
         /// <summary>
-        /// Indicates that a call to FetchAnalogWavefromm has been aborted
+        /// Indicates that a call to FetchAnalogWaveform has been aborted
         /// </summary>
         protected volatile bool _abortFetchAnalogWaveform;
 
@@ -1901,7 +1901,7 @@ namespace Zalrotor.Oscilloscope
         }
 
         /// <summary>
-        /// An instance of IDorteVelHardCopy that is dependent on instrument type.
+        /// An instance of IDorteVelHardCopyTransfer that is dependent on instrument type.
         /// </summary>
         public IDorteVelHardCopyTransfer HardCopy
         {
@@ -1909,7 +1909,7 @@ namespace Zalrotor.Oscilloscope
         }
 
         /// <summary>
-        /// An instance of IDorteVelAnalogWaveform that is dependen on instrument type.
+        /// An instance of IDorteVelAnalogDataTransfer that is dependent on instrument type.
         /// </summary>
         public IDorteVelAnalogDataTransfer AnalogData
         {
@@ -2920,7 +2920,7 @@ namespace Zalrotor.Oscilloscope
                     measData.Count = Convert.ToInt32(
                         double.TryParse(splits[5], ns, fp, out valueAsDouble) == true ? valueAsDouble : double.NaN);
 
-                    //copy the censure - this allows us to safely
+                    //copy the strings - this allows us to safely
                     //copy bytes to other arrays and not worry about corruption
                     //because the split array references these locations instead of copying them
                     measData.Units = (string)splits[6].Clone();

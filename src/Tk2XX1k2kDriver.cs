@@ -18,7 +18,7 @@ namespace Zalrotor.Oscilloscope
             _acqTofetchDelayMilliseconds = 2000;
         }
 
-        #region DortevelDriver optimized Abstract functins
+        #region DorteVelDriver optimized Abstract functions
 
         protected override HorizontalScaling
             QueryOutputWaveformHorizontalScaling(DorteVelDriver.WaveformType waveformType) {

@@ -721,7 +721,7 @@ namespace Zalrotor.Oscilloscope
 
         #endregion
 
-        #region IBeltaraScopDigitalDataTransfer Members
+        #region IDorteVelDigitalDataTransfer Members
 
         List<DigitalDataSourceDescriptor> IDorteVelDigitalDataTransfer.QueryDigitalSources()
         {

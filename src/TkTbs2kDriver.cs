@@ -44,7 +44,7 @@ namespace Zalrotor.Oscilloscope
             }
         }
 
-        #region IDorteVelHardareTransfer
+        #region IDorteVelHardCopyTransfer
         // These events are only for BeginHardCopy operations.  These events won't be
         // fired off if the user calles HardCopy().
         public event EventHandler<EventArgs> DataTransferStarted

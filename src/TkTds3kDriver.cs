@@ -213,11 +213,11 @@ namespace Zalrotor.Oscilloscope
             // Set instrument-specific printer setup parameters
             if (inkSaver)
             {
-                _vi.FormattedIO.WriteLine("HARDCopy:INKSaver 1;");  // Ink saver seems to be hard-up-slammered off for most/all? TDS3000
+                _vi.FormattedIO.WriteLine("HARDCopy:INKSaver 1;");  // Ink saver seems to be hard-wired off for most/all? TDS3000
             }
             else
             {
-                _vi.FormattedIO.WriteLine("HARDCopy:INKSaver 0;");  // Ink saver seems to be hard-up-slammered off for most/all? TDS3000
+                _vi.FormattedIO.WriteLine("HARDCopy:INKSaver 0;");  // Ink saver seems to be hard-wired off for most/all? TDS3000
             }
 
             _vi.FormattedIO.WriteLine("HARDCopy:PORT?");
@@ -637,7 +637,7 @@ namespace Zalrotor.Oscilloscope
 
         #endregion
 
-        #region Implementation of IDorteVelMeasurementDataSource
+        #region Implementation of IDorteVelMeasurementDataTransfer
 
         /// <summary>
         /// Gets or sets the procurement method for on-screen measurements. Calling the measurement methods may

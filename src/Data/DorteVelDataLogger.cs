@@ -797,7 +797,7 @@ namespace Zalrotor.Oscilloscope.Data
 
                     _scope.Acquisition.State = DorteVelAcquisitioneState.Off; // Temporarily stop the acquisition so the scope doesn't start acquiring while data is transfering.
 
-                    // This happens after the scope has been stopped so that an event handler can re-enable the scope and take ap-=p the extra pulse.
+                    // This happens after the scope has been stopped so that an event handler can re-enable the scope and take up the extra pulse.
                     if (DataLoggerTriggered != null)
                     {
                         DataLoggerTriggered(this, new DataLoggerTriggeredEventArgs(triggeredReason, eventTime, count + 1));
