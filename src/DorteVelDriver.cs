@@ -314,17 +314,17 @@ namespace Zalrotor.Oscilloscope
                 throw e;
             }
 
-            DorteVelIdentification _id = new DorteVelIdentification();
+            DorteVelIdentification identification = new DorteVelIdentification();
 
             //split the string and provide the data for the structure
-            _id.Manufacturer = id_split[0];
-            _id.Model = id_split[1];
-            _id.SerialNumber = id_split[2];
-            _id.FirmwareRevision = id_split[3];//the instruments firmware revision identifier
-            _id.SoftwareRevision = id_split[3]; //the driver's software revision identifier
-            _id.Series = DorteVelDriverSupport.GetModelSeries(id_split[1]);
+            identification.Manufacturer = id_split[0];
+            identification.Model = id_split[1];
+            identification.SerialNumber = id_split[2];
+            identification.FirmwareRevision = id_split[3];//the instruments firmware revision identifier
+            identification.SoftwareRevision = id_split[3]; //the driver's software revision identifier
+            identification.Series = DorteVelDriverSupport.GetModelSeries(id_split[1]);
 
-            return (_id);           
+            return (identification);           
         }
 
 

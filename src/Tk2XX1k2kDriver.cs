@@ -22,13 +22,13 @@ namespace Zalrotor.Oscilloscope
 
         protected override HorizontalScaling
             QueryOutputWaveformHorizontalScaling(DorteVelDriver.WaveformType waveformType) {
-            double hscale, hoffset, hdelay, hpos;
+            double xinc, xzero, hdelay, hpos;
             long ptOffset;
-            long longin;
-            string stringin = "";
+            long recordLength;
+            string xunits = "";
 
             this._vi.FormattedIO.WriteLine("WFMP:NR_P?");
-            long.TryParse(this._vi.FormattedIO.ReadString(), out longin);
+            long.TryParse(this._vi.FormattedIO.ReadString(), out recordLength);
 
             #region EDU models: no delay
 
@@ -46,31 +46,31 @@ namespace Zalrotor.Oscilloscope
             double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hpos);
 
             this._vi.FormattedIO.WriteLine("WFMP:XIN?");
-            double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hscale);
+            double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out xinc);
 
             this._vi.FormattedIO.WriteLine("WFMP:XZE?");
-            double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out hoffset);
+            double.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out xzero);
 
             this._vi.FormattedIO.WriteLine("WFMP:XUN?");
-            stringin = this._vi.FormattedIO.ReadString();
+            xunits = this._vi.FormattedIO.ReadString();
 
             this._vi.FormattedIO.WriteLine("WFMP:PT_OFF?");
             long.TryParse(this._vi.FormattedIO.ReadString(), out ptOffset);
 
-            return new HorizontalScaling(hscale, hoffset, stringin, ptOffset, hpos, hdelay, longin);
+            return new HorizontalScaling(xinc, xzero, xunits, ptOffset, hpos, hdelay, recordLength);
         }
 
         protected override VerticalScale QueryOutputWaveformVerticalScaling(string dataSource) {
             float fin;
-            string strin = null;
+            string yunits = null;
 
-            float yscale, yzero, yoff, ypos, ycon;
+            float ymult, yzero, yoff, ypos, vscale;
 
             this._vi.FormattedIO.WriteLine("WFMP:PT_F?");
             string format = this._vi.FormattedIO.ReadString().Trim();
 
             this._vi.FormattedIO.WriteLine("WFMP:YMU?");
-            float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yscale);
+            float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ymult);
 
             this._vi.FormattedIO.WriteLine("WFMP:YZE?");
             float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yzero);
@@ -79,29 +79,29 @@ namespace Zalrotor.Oscilloscope
             float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out yoff);
 
             this._vi.FormattedIO.WriteLine("WFMP:YUN?");
-            strin = this._vi.FormattedIO.ReadString();
+            yunits = this._vi.FormattedIO.ReadString();
 
             if (dataSource.ToLower().Contains("math")) {
                 this._vi.FormattedIO.WriteLine(dataSource + ":VERT:POS?");
                 float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ypos);
 
                 this._vi.FormattedIO.WriteLine(dataSource + ":VERT:SCA?");
-                float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ycon);
+                float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
             }
             else if (dataSource.ToLower().Contains("ref")) {
                 ypos = yoff;
-                ycon = yscale;
+                vscale = ymult;
             }
             else {
                 this._vi.FormattedIO.WriteLine(dataSource + ":POS?");
                 float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ypos);
 
                 this._vi.FormattedIO.WriteLine(dataSource + ":SCA?");
-                float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out ycon);
+                float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
             }
 
             fin = 0F;
-            return new VerticalScale(format, yscale, yzero, yoff, strin, ycon, ypos, fin);
+            return new VerticalScale(format, ymult, yzero, yoff, yunits, vscale, ypos, fin);
         }
 
         public override DorteVelCapabilities QueryCapabilities() {
@@ -208,11 +208,11 @@ namespace Zalrotor.Oscilloscope
         DorteVelTriggerMode IDorteVelTrigger.Mode {
             get {
                 this._vi.FormattedIO.WriteLine("TRIGger:MAIn:MODe?");
-                string strin = this._vi.RawIO.ReadString().Trim().ToLower();
-                if (strin.Contains("norm")) {
+                string mode = this._vi.RawIO.ReadString().Trim().ToLower();
+                if (mode.Contains("norm")) {
                     return DorteVelTriggerMode.Normal;
                 }
-                else if (strin.Contains("auto")) {
+                else if (mode.Contains("auto")) {
                     return DorteVelTriggerMode.Auto;
                 }
                 throw new ApplicationException("Invalid repsponse from instrument.");
@@ -377,22 +377,22 @@ namespace Zalrotor.Oscilloscope
             AnalogDataSourceDescriptor analogSrc;
             List<AnalogDataSourceDescriptor> sourceList = new List<AnalogDataSourceDescriptor>();
 
-            string stringin = "";
+            string sel = "";
 
             for (int i = 1; i <= this.Capabilities.NumAnalogChannels; i++) {
                 analogSrc.SourceName = string.Format("CH{0:d}", i);
                 analogSrc.Label = "";
                 this._vi.FormattedIO.WriteLine(string.Format("SEL:CH{0:d}?", i));
-                stringin = this._vi.RawIO.ReadString().Trim();
-                analogSrc.Enabled = (stringin == "ON" || stringin == "1");
+                sel = this._vi.RawIO.ReadString().Trim();
+                analogSrc.Enabled = (sel == "ON" || sel == "1");
                 sourceList.Add(analogSrc);
             }
 
             analogSrc.SourceName = "MATH";
             analogSrc.Label = "";
             this._vi.FormattedIO.WriteLine("SEL:MATH?");
-            stringin = this._vi.RawIO.ReadString().Trim();
-            analogSrc.Enabled = (stringin == "ON" || stringin == "1");
+            sel = this._vi.RawIO.ReadString().Trim();
+            analogSrc.Enabled = (sel == "ON" || sel == "1");
             sourceList.Add(analogSrc);
 
             string[] sources = new string[] { "REFA", "REFB", "REFC", "REFD" };
@@ -400,8 +400,8 @@ namespace Zalrotor.Oscilloscope
                 analogSrc.SourceName = sources[i];
                 analogSrc.Label = "";
                 this._vi.FormattedIO.WriteLine(string.Format("SEL:{0}?", sources[i]));
-                stringin = this._vi.RawIO.ReadString().Trim();
-                analogSrc.Enabled = (stringin == "ON" || stringin == "1");
+                sel = this._vi.RawIO.ReadString().Trim();
+                analogSrc.Enabled = (sel == "ON" || sel == "1");
                 sourceList.Add(analogSrc);
             }
 

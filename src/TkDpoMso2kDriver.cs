@@ -50,13 +50,13 @@ namespace Zalrotor.Oscilloscope
 
         public void AbortAsyncOperation(IAsyncResult ar)
         {
-            AsyncResult ar1 = (AsyncResult)ar;
+            AsyncResult asyncResult = (AsyncResult)ar;
 
-            if (ar1.AsyncDelegate is DorteVelDriver.FetchAnalogWaveformCaller)
+            if (asyncResult.AsyncDelegate is DorteVelDriver.FetchAnalogWaveformCaller)
             {
                 _abortFetchAnalogWaveform = true;
             }
-            else if (ar1.AsyncDelegate is DorteVelDriver.FetchDigitalWaveformsCaller)
+            else if (asyncResult.AsyncDelegate is DorteVelDriver.FetchDigitalWaveformsCaller)
             {
                 _abortFetchDigitalWaveforms = true;
             }
@@ -167,7 +167,7 @@ namespace Zalrotor.Oscilloscope
         // -------------------- IDorteVelAnalogDataTransfer ------------------
         List<AnalogDataSourceDescriptor> IDorteVelAnalogDataTransfer.QueryAnalogSources()
         {
-            List<AnalogDataSourceDescriptor> asd = new List<AnalogDataSourceDescriptor>();
+            List<AnalogDataSourceDescriptor> sourceList = new List<AnalogDataSourceDescriptor>();
             AnalogDataSourceDescriptor sourceDesc = new AnalogDataSourceDescriptor();
             string tempString = "";
 
@@ -180,7 +180,7 @@ namespace Zalrotor.Oscilloscope
                 tempString = _vi.RawIO.ReadString().Trim();
                 sourceDesc.Enabled = ((tempString == "ON") || (tempString == "1")) ? true : false;
 
-                asd.Add(sourceDesc);
+                sourceList.Add(sourceDesc);
             }
 
             sourceDesc.SourceName = "MATH";
@@ -189,7 +189,7 @@ namespace Zalrotor.Oscilloscope
             _vi.FormattedIO.WriteLine("SEL:MATH?");
             tempString = _vi.RawIO.ReadString().Trim();
             sourceDesc.Enabled = ((tempString == "ON") || (tempString == "1")) ? true : false;
-            asd.Add(sourceDesc);
+            sourceList.Add(sourceDesc);
 
             for (int i = 1; i <= Capabilities.NumRefs; i++)
             {
@@ -200,10 +200,10 @@ namespace Zalrotor.Oscilloscope
                 tempString = _vi.RawIO.ReadString().Trim();
                 sourceDesc.Enabled = ((tempString == "ON") || (tempString == "1")) ? true : false;
 
-                asd.Add(sourceDesc);
+                sourceList.Add(sourceDesc);
             }
             
-            return asd;
+            return sourceList;
         }
 
         /*

@@ -154,7 +154,7 @@ namespace Zalrotor.Oscilloscope
             string inkMode;
             string filename;
             string exportFormat;
-            string savedDirectory;
+            string reply;
             string curDir;
 
             string errorMessage = null;
@@ -167,8 +167,8 @@ namespace Zalrotor.Oscilloscope
             if (Identification.Series == DorteVelSeries.TKTDS5K)
             {
                 _vi.FormattedIO.WriteLine("DIS:SHOWRE?");
-                savedDirectory = _vi.RawIO.ReadString().Trim();
-                if (savedDirectory == "1" || savedDirectory == "ON")
+                reply = _vi.RawIO.ReadString().Trim();
+                if (reply == "1" || reply == "ON")
                 {
                     _vi.FormattedIO.WriteLine("DIS:SHOWRE 0;*WAI");
                     realTimeToggled = true;
@@ -180,8 +180,8 @@ namespace Zalrotor.Oscilloscope
             curDir = _vi.RawIO.ReadString().Trim();
             _vi.FormattedIO.WriteLine(":FILESystem:CWD \"C:\\\"");
             _vi.FormattedIO.WriteLine(":FILESystem:DIR?");
-            savedDirectory = _vi.RawIO.ReadString().ToLower();
-            if (!savedDirectory.Contains("\"temp\""))
+            reply = _vi.RawIO.ReadString().ToLower();
+            if (!reply.Contains("\"temp\""))
             {
                 _vi.FormattedIO.WriteLine("FILESystem:MKDir \"C:\\Temp\"");
             }
@@ -611,7 +611,7 @@ namespace Zalrotor.Oscilloscope
 
             int numFrames, rl, wid;
 
-            SummaryFrameMode sfm = FastFrameData.SummaryFrameMode;
+            SummaryFrameMode summaryFrameMode = FastFrameData.SummaryFrameMode;
 
             _vi.FormattedIO.WriteLine("DATA:FRAMESTART 1;FRAMESTOP 2E6;");
 
@@ -642,7 +642,7 @@ namespace Zalrotor.Oscilloscope
                 _vi.FormattedIO.WriteLine("DATA:WIDTH 1");
             }
 
-            if (sfm != SummaryFrameMode.None &&
+            if (summaryFrameMode != SummaryFrameMode.None &&
                 Identification.Series != DorteVelSeries.TKTDS5K &&
                 Identification.Series != DorteVelSeries.TKTDS7K &&
                 Identification.Series != DorteVelSeries.TKDPODSAMSO70KAB)
@@ -682,7 +682,7 @@ namespace Zalrotor.Oscilloscope
 
                 fastFrameSet.AddFrame(newFrame);
             }
-            fastFrameSet.SummaryFrameMode = sfm;
+            fastFrameSet.SummaryFrameMode = summaryFrameMode;
             fastFrameSet.SourceName = dataSource.ToUpper();
             fastFrameSet.Label = label;
             fastFrameSet.ScopeIdentification = this.Identification;

@@ -27,27 +27,27 @@ namespace Zalrotor.Oscilloscope
 		public override DorteVelCapabilities QueryCapabilities()
 		{
 			_vi.FormattedIO.WriteLine("CONFIG:ANALO:NUMCHAN?");
-			DorteVelCapabilities oscopeCapabilitites;
-			oscopeCapabilitites.NumAnalogChannels = (int)_vi.FormattedIO.ReadInt64();
+			DorteVelCapabilities capabilities;
+			capabilities.NumAnalogChannels = (int)_vi.FormattedIO.ReadInt64();
 
-			oscopeCapabilitites.NumMath = 1;
+			capabilities.NumMath = 1;
 
 			_vi.FormattedIO.WriteLine("CONFIG:REFS:NUMREFS?");
-			oscopeCapabilitites.NumRefs = (int)_vi.FormattedIO.ReadInt64();
+			capabilities.NumRefs = (int)_vi.FormattedIO.ReadInt64();
 
 			_vi.FormattedIO.WriteLine("CONFIG:NUMMEAS?");
-			oscopeCapabilitites.NumMeasurements = (int)_vi.FormattedIO.ReadInt64();
+			capabilities.NumMeasurements = (int)_vi.FormattedIO.ReadInt64();
 
 			_vi.FormattedIO.WriteLine("CONFIG:DIGITA:NUMCHAN?");
-			oscopeCapabilitites.NumDigitalChannels = (int)_vi.FormattedIO.ReadInt64();
+			capabilities.NumDigitalChannels = (int)_vi.FormattedIO.ReadInt64();
 
 			_vi.FormattedIO.WriteLine("CONFIG:RF:NUMCHAN?");
-			oscopeCapabilitites.NumRFChannels = (int)_vi.FormattedIO.ReadInt64();
+			capabilities.NumRFChannels = (int)_vi.FormattedIO.ReadInt64();
 
-			oscopeCapabilitites.SupportsInkSaver = true;
-			oscopeCapabilitites.SupportsFastFrame = false;
-			oscopeCapabilitites.SupportsFastAcq = true;
-			return oscopeCapabilitites;
+			capabilities.SupportsInkSaver = true;
+			capabilities.SupportsFastFrame = false;
+			capabilities.SupportsFastAcq = true;
+			return capabilities;
 		}
 
 		#endregion
@@ -122,7 +122,7 @@ namespace Zalrotor.Oscilloscope
 			}
 
 			_vi.FormattedIO.WriteLine("SAVe:IMAGe:FILEFormat?");
-			string currentColorMode = _vi.RawIO.ReadString().Trim();
+			string currentFileFormat = _vi.RawIO.ReadString().Trim();
 			_vi.FormattedIO.WriteLine(":SAVe:IMAGe:FILEFormat PNG;");
 
 			OnDataTransferProgress(new DataTransferProgressEventArgs(5));
@@ -135,7 +135,7 @@ namespace Zalrotor.Oscilloscope
 			_vi.TimeoutMilliseconds = savTimeout;
 			OnDataTransferProgress(new DataTransferProgressEventArgs(95));
 			_vi.FormattedIO.WriteLine("SAVe:IMAGe:INKSaver " + currentInkSaver);
-			_vi.FormattedIO.WriteLine("SAVe:IMAGe:FILEFormat " + currentColorMode);
+			_vi.FormattedIO.WriteLine("SAVe:IMAGe:FILEFormat " + currentFileFormat);
 			OnDataTransferProgress(new DataTransferProgressEventArgs(100));
 
 			return data;

@@ -520,12 +520,12 @@ namespace Zalrotor.Oscilloscope
             {
                 checkFFSupport();
                 _vi.FormattedIO.WriteLine("HOR:FAST:SUMF?");
-                string sfm = _vi.RawIO.ReadString().Trim().ToLower();
-                if (sfm.StartsWith("ave"))
+                string mode = _vi.RawIO.ReadString().Trim().ToLower();
+                if (mode.StartsWith("ave"))
                 {
                     return SummaryFrameMode.Average;
                 }
-                else if (sfm.StartsWith("env"))
+                else if (mode.StartsWith("env"))
                 {
                     return SummaryFrameMode.Envelope;
                 }
@@ -563,19 +563,19 @@ namespace Zalrotor.Oscilloscope
                     ts[i] = "timestamp not available";
                 return ts;
             }
-            char[] trimc = { '\r', '\n', ' ', '"' };
+            char[] trimChars = { '\r', '\n', ' ', '"' };
             string[] sep = { "\",\"" }; ;
 
             //do the transfer
             _vi.FormattedIO.WriteLine("HOR:FAST:TIMES:ALL?");
-            string[] tsts = _vi.RawIO.ReadString((45 + 1) * frameCount).Trim(trimc).Split(sep, StringSplitOptions.None);
+            string[] replies = _vi.RawIO.ReadString((45 + 1) * frameCount).Trim(trimChars).Split(sep, StringSplitOptions.None);
 
-            for (int i = 0; i < tsts.Length; i++)
+            for (int i = 0; i < replies.Length; i++)
             {
                 //split the time off the abs/rel string
                 //extract the timestamp and add it to the return array.
-                int colonIndex = tsts[i].IndexOf(":");
-                ts[i] = tsts[i].Substring(colonIndex + 2);
+                int colonIndex = replies[i].IndexOf(":");
+                ts[i] = replies[i].Substring(colonIndex + 2);
             }
             if (summaryFrameMode != SummaryFrameMode.None)
             {
@@ -596,19 +596,19 @@ namespace Zalrotor.Oscilloscope
                 return zs;
             }
 
-            char[] trimc = { '\r', '\n', ' ', '"' };
+            char[] trimChars = { '\r', '\n', ' ', '"' };
             string[] sep = { "\",\"" }; ;
 
             //do the transfer
             _vi.FormattedIO.WriteLine("HOR:FAST:XZE:ALL?");
-            string[] zsts = _vi.RawIO.ReadString((20 + 1) * frameCount).Trim(trimc).Split(sep, StringSplitOptions.None);
+            string[] replies = _vi.RawIO.ReadString((20 + 1) * frameCount).Trim(trimChars).Split(sep, StringSplitOptions.None);
 
-            for (int i = 0; i < zsts.Length; i++)
+            for (int i = 0; i < replies.Length; i++)
             {
                 //split the value off the label
                 //extract the x zero and add it to the return array.
-                int colonIndex = zsts[i].IndexOf(":");
-                double.TryParse(zsts[i].Substring(colonIndex + 1), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out zs[i]);
+                int colonIndex = replies[i].IndexOf(":");
+                double.TryParse(replies[i].Substring(colonIndex + 1), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out zs[i]);
             }
             if (summaryFrameMode != SummaryFrameMode.None)
             {
@@ -639,7 +639,7 @@ namespace Zalrotor.Oscilloscope
             }
 
             int frameCount, rl, wordLen;
-            SummaryFrameMode smf = FastFrameData.SummaryFrameMode;
+            SummaryFrameMode summaryFrameMode = FastFrameData.SummaryFrameMode;
 
             _vi.FormattedIO.WriteLine("ACQ:NUMFRAMESACQ?");
             frameCount = int.Parse(_vi.RawIO.ReadString());
@@ -647,7 +647,7 @@ namespace Zalrotor.Oscilloscope
             {
                 throw new ApplicationException("No FastFrames are available to fetch.");
             }
-            if (smf != SummaryFrameMode.None) //The summary frame must be fetched
+            if (summaryFrameMode != SummaryFrameMode.None) //The summary frame must be fetched
             {
                 frameCount += 1;
             }
@@ -694,8 +694,8 @@ namespace Zalrotor.Oscilloscope
 
             OnDataTransferProgress(new DataTransferProgressEventArgs(0));
             CheckAbortFastFrameSet();
-            string[] timestamps = ffGetTimestamps(dataSource, frameCount, smf);
-            double[] xzeros = ffGetXZeros(dataSource, frameCount, smf);
+            string[] timestamps = ffGetTimestamps(dataSource, frameCount, summaryFrameMode);
+            double[] xzeros = ffGetXZeros(dataSource, frameCount, summaryFrameMode);
             List<float[]> sampdata = this.fastCurveQuery(wordLen, 1, rl * frameCount, vertScale.YScaling, 1024 * 1024, frameCount);
             FrameData curframe;
             FastFrameSet ffs = new FastFrameSet(frameCount);
@@ -706,7 +706,7 @@ namespace Zalrotor.Oscilloscope
                 curframe.Samples = sampdata[i];
                 ffs.AddFrame(curframe);
             }
-            ffs.SummaryFrameMode = smf;
+            ffs.SummaryFrameMode = summaryFrameMode;
             ffs.SourceName = dataSource.ToUpper();
             ffs.Label = label;
             ffs.ScopeIdentification = Identification;
@@ -1065,9 +1065,9 @@ namespace Zalrotor.Oscilloscope
                 return null;
             }
             var formatprovider = DorteVelDriverSupport.FormatProvider;
-            var numbersytle = DorteVelDriverSupport.NumberStyles;
-            DorteVelMeasurementData tsmd = new DorteVelMeasurementData();
-            List<DorteVelMeasurementData> arretd = new List<DorteVelMeasurementData>(measnums.Length);
+            var numberStyles = DorteVelDriverSupport.NumberStyles;
+            DorteVelMeasurementData measurement = new DorteVelMeasurementData();
+            List<DorteVelMeasurementData> measurements = new List<DorteVelMeasurementData>(measnums.Length);
 
             _vi.FormattedIO.WriteLine("VERBOSE 1");
 
@@ -1081,13 +1081,13 @@ namespace Zalrotor.Oscilloscope
                     r = _vi.RawIO.ReadString().Trim();
                     string[] sr = r.Split(';');
 
-                    Int32.TryParse(measnum.Substring(4), NumberStyles.Integer, formatprovider, out tsmd.Num);
+                    Int32.TryParse(measnum.Substring(4), NumberStyles.Integer, formatprovider, out measurement.Num);
                     double d;
-                    tsmd.Mean = Double.TryParse(sr[0], numbersytle, formatprovider, out d) ? d : Double.NaN;
-                    tsmd.Min = Double.TryParse(sr[1], numbersytle, formatprovider, out d) ? d : Double.NaN;
-                    tsmd.Max = Double.TryParse(sr[2], numbersytle, formatprovider, out d) ? d : Double.NaN;
-                    tsmd.StdDev = Double.TryParse(sr[3], numbersytle, formatprovider, out d) ? d : Double.NaN;
-                    tsmd.Count = Convert.ToInt32(Double.TryParse(sr[4], numbersytle, formatprovider, out d) ? d : Double.NaN);
+                    measurement.Mean = Double.TryParse(sr[0], numberStyles, formatprovider, out d) ? d : Double.NaN;
+                    measurement.Min = Double.TryParse(sr[1], numberStyles, formatprovider, out d) ? d : Double.NaN;
+                    measurement.Max = Double.TryParse(sr[2], numberStyles, formatprovider, out d) ? d : Double.NaN;
+                    measurement.StdDev = Double.TryParse(sr[3], numberStyles, formatprovider, out d) ? d : Double.NaN;
+                    measurement.Count = Convert.ToInt32(Double.TryParse(sr[4], numberStyles, formatprovider, out d) ? d : Double.NaN);
 
                     _vi.FormattedIO.WriteLine("MEASU:" + measnum + ":VALUE?;YUNIT?;TYPE?;SOUR1?;SOUR2?");
                     r = _vi.RawIO.ReadString().Trim();
@@ -1096,25 +1096,25 @@ namespace Zalrotor.Oscilloscope
                     {
                         throw new ApplicationException("Failed to fetch measurement.  Received invalid response from instrument.");
                     }
-                    tsmd.Value = Double.TryParse(sr[0], numbersytle, formatprovider, out d) ? d : Double.NaN;
-                    tsmd.Units = (String)sr[1].Clone();
-                    tsmd.Type = (String)sr[2].Clone();
-                    tsmd.Source1 = (String)sr[3].Clone();
+                    measurement.Value = Double.TryParse(sr[0], numberStyles, formatprovider, out d) ? d : Double.NaN;
+                    measurement.Units = (String)sr[1].Clone();
+                    measurement.Type = (String)sr[2].Clone();
+                    measurement.Source1 = (String)sr[3].Clone();
                     if (sr.Length < 5)
                     {
-                        tsmd.Source2 = "";
+                        measurement.Source2 = "";
                     }
                     else if (sr[4] == "UNDEFINED" || sr[4] == "")
                     {
-                        tsmd.Source2 = "";
+                        measurement.Source2 = "";
                     }
                     else
                     {
-                        tsmd.Source2 = (String)sr[4].Clone();
+                        measurement.Source2 = (String)sr[4].Clone();
                     }
 
-                    tsmd.ProcurementMethod = MeasurementProcurementMethod.OnScreenValues;
-                    arretd.Add(tsmd);
+                    measurement.ProcurementMethod = MeasurementProcurementMethod.OnScreenValues;
+                    measurements.Add(measurement);
                     i++;
                 }
             }
@@ -1125,7 +1125,7 @@ namespace Zalrotor.Oscilloscope
             }
             _vi.FormattedIO.WriteLine("VERBOSE 0");
             OnDataTransferFinished(new EventArgs());
-            return arretd;
+            return measurements;
         }
 
         IAsyncResult IDorteVelMeasurementDataTransfer.BeginFetchMeasurementData()

@@ -201,7 +201,7 @@ namespace Zalrotor.Oscilloscope
         {
             byte[] hardData = null;
 
-            string sink = "PNG";
+            string hardCopyFormat = "PNG";
             int bufsize = 256;
 
             OnDataTransferProgress(new DataTransferProgressEventArgs(0));
@@ -235,18 +235,18 @@ namespace Zalrotor.Oscilloscope
 
                 case HardwareInterfaceType.Serial:
                     _vi.FormattedIO.WriteLine("HARDCopy:PORT RS232");
-                    sink = "BMP";
+                    hardCopyFormat = "BMP";
                     break;
             }
 
             if (this.Identification.Model.EndsWith("B"))
             {
-                sink = "BMPColor";
+                hardCopyFormat = "BMPColor";
             }
             
             _vi.FormattedIO.WriteLine("HARDCopy:FORMat?");
             string existingHardcopyFormat = _vi.RawIO.ReadString().Trim();
-            _vi.FormattedIO.WriteLine("HARDCopy:FORMat " + sink + ";");
+            _vi.FormattedIO.WriteLine("HARDCopy:FORMat " + hardCopyFormat + ";");
 
             _vi.FormattedIO.WriteLine("HARDCopy:LAYout?");
             string existingHardcopyLayout = _vi.RawIO.ReadString().Trim();
@@ -263,7 +263,7 @@ namespace Zalrotor.Oscilloscope
 
             _vi.TimeoutMilliseconds = 6000;
 
-            if (_vi.HardwareInterfaceType == HardwareInterfaceType.Serial || sink == "BMPColor")   // Serial or USB interfaces.  TDS scopes do not implement USBTMC USB interface (only serial).
+            if (_vi.HardwareInterfaceType == HardwareInterfaceType.Serial || hardCopyFormat == "BMPColor")   // Serial or USB interfaces.  TDS scopes do not implement USBTMC USB interface (only serial).
             {
                 // Directly read the bitmap instead of binary block, because of the limited
                 // number of characters readable from an RS232 buffer at a time.

@@ -682,7 +682,7 @@ namespace Zalrotor.Oscilloscope.Data
             DorteVelTriggerMode savedTriggerModePropertyState;
             
             ulong count = 0;
-            HardCopy cpy;
+            HardCopy hardCopy;
             List<AnalogWaveform> wfList = new List<AnalogWaveform>(AnalogDataSources.Count);
             WaveformDataCsvWriter wfWriter = new WaveformDataCsvWriter();
             ICollection<DorteVelMeasurementData> measurements;
@@ -824,7 +824,7 @@ namespace Zalrotor.Oscilloscope.Data
                         {
                             HardCopyTransferStarted(this, new EventArgs());
                         }
-                        cpy = _scope.HardCopy.FetchHardCopy(_InkSaver);
+                        hardCopy = _scope.HardCopy.FetchHardCopy(_InkSaver);
 
                         string extension;
 
@@ -852,7 +852,7 @@ namespace Zalrotor.Oscilloscope.Data
                         }
                         filename = Path.Combine(_SaveDirectory, filenameShort);
 
-                        cpy.SaveToFile(filename, _HardCopyFormat);
+                        hardCopy.SaveToFile(filename, _HardCopyFormat);
                         
                     }
 
@@ -900,7 +900,7 @@ namespace Zalrotor.Oscilloscope.Data
                         {
                             DigitalWaveformTransferStarted(this, new EventArgs());
                         }
-                        List<DigitalWaveform> wfList2 = _scope.DigitalData.FetchDigitalWaveforms();
+                        List<DigitalWaveform> digitalWaveforms = _scope.DigitalData.FetchDigitalWaveforms();
                         
                         if (_SaveIncludeDateTimeInFilename)
                         {
@@ -912,9 +912,9 @@ namespace Zalrotor.Oscilloscope.Data
                         }
                         filename = Path.Combine(_SaveDirectory, filenameShort);
                         
-                        long recLen = wfList2[0].Horizontal.RecordLength;
+                        long recLen = digitalWaveforms[0].Horizontal.RecordLength;
                         wfWriter.Clear();
-                        foreach (DigitalWaveform wf in wfList2)
+                        foreach (DigitalWaveform wf in digitalWaveforms)
                         {
                             wfWriter.AddDigitalWaveform(wf);
                         }

@@ -50,36 +50,36 @@ namespace Zalrotor.Oscilloscope.Data
             if (!_headersWritten)
             {
                 _sb.Append(",");
-                foreach (DorteVelMeasurementData measData2 in measData)
-                    _sb.Append("Type," + measData2.Type + ",,,,,,");
+                foreach (DorteVelMeasurementData measurement in measData)
+                    _sb.Append("Type," + measurement.Type + ",,,,,,");
 
                 _sb.Remove(_sb.Length - 1, 1);
                 _sb.AppendLine();
 
 
                 _sb.Append(",");
-                foreach (DorteVelMeasurementData measData2 in measData)
-                   _sb.Append("Source 1," + measData2.Source1 + ",,,,,,");
+                foreach (DorteVelMeasurementData measurement in measData)
+                   _sb.Append("Source 1," + measurement.Source1 + ",,,,,,");
                 
                 _sb.Remove(_sb.Length - 1, 1);
                 _sb.AppendLine();
 
                 _sb.Append(",");
-                foreach (DorteVelMeasurementData measData2 in measData)
-                   _sb.Append("Source 2," + measData2.Source2 + ",,,,,,");
+                foreach (DorteVelMeasurementData measurement in measData)
+                   _sb.Append("Source 2," + measurement.Source2 + ",,,,,,");
 
                 _sb.Remove(_sb.Length - 1, 1);
                 _sb.AppendLine();
 
                 _sb.Append(",");
-                foreach (DorteVelMeasurementData measData2 in measData)
-                    _sb.Append("Units," + measData2.Units + ",,,,,,");
+                foreach (DorteVelMeasurementData measurement in measData)
+                    _sb.Append("Units," + measurement.Units + ",,,,,,");
 
                 _sb.Remove(_sb.Length - 1, 1);
                 _sb.AppendLine();
 
                 _sb.Append("Timestamp,");
-                foreach (DorteVelMeasurementData measData2 in measData)
+                foreach (DorteVelMeasurementData measurement in measData)
                     _sb.Append("Value,Mean,Min,Max,StdDEv,Count,,");
 
                _sb.Remove(_sb.Length - 2, 2);
@@ -101,13 +101,13 @@ namespace Zalrotor.Oscilloscope.Data
             _sb.Clear();
             _sb.AppendFormat(timestamp_fmt, timestamp);
 
-            foreach (DorteVelMeasurementData measData2 in measData)
+            foreach (DorteVelMeasurementData measurement in measData)
             {
-                string mean = !double.IsNaN(measData2.Mean) ? measData2.Mean.ToString(CultureInfo.InvariantCulture) : string.Empty;
-                string min = !double.IsNaN(measData2.Min) ? measData2.Min.ToString(CultureInfo.InvariantCulture) : string.Empty;
-                string max = !double.IsNaN(measData2.Max) ? measData2.Max.ToString(CultureInfo.InvariantCulture) : string.Empty;
-                string stdDev = !double.IsNaN(measData2.StdDev) ? measData2.StdDev.ToString(CultureInfo.InvariantCulture) : string.Empty;
-                _sb.Append(FormattableString.Invariant($"{measData2.Value},{mean},{min},{max},{stdDev},{measData2.Count},,"));
+                string mean = !double.IsNaN(measurement.Mean) ? measurement.Mean.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                string min = !double.IsNaN(measurement.Min) ? measurement.Min.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                string max = !double.IsNaN(measurement.Max) ? measurement.Max.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                string stdDev = !double.IsNaN(measurement.StdDev) ? measurement.StdDev.ToString(CultureInfo.InvariantCulture) : string.Empty;
+                _sb.Append(FormattableString.Invariant($"{measurement.Value},{mean},{min},{max},{stdDev},{measurement.Count},,"));
             }
             _sb.Remove(_sb.Length-2, 2);
             _stream.WriteLine(_sb.ToString());
