@@ -274,7 +274,7 @@ namespace Zalrotor.Oscilloscope
                 Thread.Sleep(50);
                 id = vi.RawIO.ReadString().Trim();
             }
-            catch (IOTimeoutException ioe)
+            catch (IOTimeoutException)
             {
                 //try a few more times
                 int searchTimes = 4;
@@ -289,7 +289,7 @@ namespace Zalrotor.Oscilloscope
                         id = vi.RawIO.ReadString().Trim();
                         found = true;
                     }
-                    catch (IOTimeoutException e)
+                    catch (IOTimeoutException)
                     {
                     }
                 }
@@ -303,15 +303,13 @@ namespace Zalrotor.Oscilloscope
             id_split = id.Split(new Char[] { ',' });
             if (id_split.Length != 4)
             {
-                Exception e = new Exception("The device at location" + vi.ResourceName + "returned a malformatted identification string.\r\n\r\n" + id);
-                throw e;
+                throw new Exception("The device at location" + vi.ResourceName + "returned a malformatted identification string.\r\n\r\n" + id);
             }
 
             //is it a supported zalrotor'
             if (id_split[0].ToLower() != "zalrotor" || DorteVelDriverSupport.GetModelSeries(id_split[1]) == DorteVelSeries.NONE)
             {
-                Exception e = new Exception("The instrument at location " + vi.ResourceName + " is not supported.");
-                throw e;
+                throw new Exception("The instrument at location " + vi.ResourceName + " is not supported.");
             }
 
             DorteVelIdentification identification = new DorteVelIdentification();
@@ -2242,10 +2240,9 @@ namespace Zalrotor.Oscilloscope
             }
             set
             {
-                bool stateSe = true;
                 if (this.Capabilities.SupportsFastAcq)
                 {
-                    if (value == stateSe)
+                    if (value)
                     {
                         _vi.FormattedIO.WriteLine("ACQ:FASTA:STATE 1");
                     }
@@ -2340,9 +2337,7 @@ namespace Zalrotor.Oscilloscope
             if (BaseDataTransferFinished != null)
                 BaseDataTransferFinished(this, new EventArgs());
 
-            HardCopy hcFix = ConstructHardCopy(rawBuffer);
-
-            return (hcFix);
+            return ConstructHardCopy(rawBuffer);
         }
 
         /// <summary>

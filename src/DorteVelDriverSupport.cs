@@ -315,7 +315,7 @@ namespace Zalrotor.Oscilloscope
                 _ModelsTable = new DataTable("SupportedModels");
                 DataColumn[] keys = new DataColumn[1];
                 
-                DataColumn column = new DataColumn(tokens[0], System.Type.GetType("System.String"));
+                DataColumn column = new DataColumn(tokens[0], typeof(string));
                 column.Unique = true;
                 keys[0] = column;
                 _ModelsTable.Columns.Add(column);
@@ -583,7 +583,7 @@ namespace Zalrotor.Oscilloscope
             this.RecordLength = recordLength;
             // 10 divisions across all x axis data points
             this.Divisions = 10.0;
-            this._t0 = (double)(-this.XScaling.pt_off) * this.XScaling.xinc + this.XScaling.xzero;
+            this._t0 = -this.XScaling.pt_off * this.XScaling.xinc + this.XScaling.xzero;
         }
 
         public double this[long index]

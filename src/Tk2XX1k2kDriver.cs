@@ -61,7 +61,6 @@ namespace Zalrotor.Oscilloscope
         }
 
         protected override VerticalScale QueryOutputWaveformVerticalScaling(string dataSource) {
-            float fin;
             string yunits = null;
 
             float ymult, yzero, yoff, ypos, vscale;
@@ -100,8 +99,7 @@ namespace Zalrotor.Oscilloscope
                 float.TryParse(this._vi.FormattedIO.ReadString(), DorteVelDriverSupport.NumberStyles, DorteVelDriverSupport.FormatProvider, out vscale);
             }
 
-            fin = 0F;
-            return new VerticalScale(format, ymult, yzero, yoff, yunits, vscale, ypos, fin);
+            return new VerticalScale(format, ymult, yzero, yoff, yunits, vscale, ypos, 0F);
         }
 
         public override DorteVelCapabilities QueryCapabilities() {

@@ -66,19 +66,19 @@ namespace Zalrotor.Oscilloscope
             }
         }
 
-        public new event EventHandler<EventArgs> DataTransferStarted
+        public event EventHandler<EventArgs> DataTransferStarted
         {
             add { BaseDataTransferStarted += value; }
             remove { BaseDataTransferStarted -= value; }
         }
 
-        public new event EventHandler<EventArgs> DataTransferFinished
+        public event EventHandler<EventArgs> DataTransferFinished
         {
             add { BaseDataTransferFinished += value; }
             remove { BaseDataTransferFinished -= value; }
         }
 
-        public new event EventHandler<DataTransferProgressEventArgs> DataTransferProgress
+        public event EventHandler<DataTransferProgressEventArgs> DataTransferProgress
         {
             add { BaseDataTransferProgress += value; }
             remove { BaseDataTransferProgress -= value; }
@@ -272,7 +272,7 @@ namespace Zalrotor.Oscilloscope
 
                     for (int i = 0; i < int16Data.Length; i++)
                     {
-                        waveformData[i] = ((float)int16Data[i] - (float)verticalScaling.YScaling.yoff) * (float)verticalScaling.YScaling.ymult + (float)verticalScaling.YScaling.yzero;
+                        waveformData[i] = (int16Data[i] - verticalScaling.YScaling.yoff) * verticalScaling.YScaling.ymult + verticalScaling.YScaling.yzero;
                     }
                 }
             }
@@ -285,7 +285,7 @@ namespace Zalrotor.Oscilloscope
 
                     for (int i = 0; i < sbyteData.Length; i++)
                     {
-                        waveformData[i] = ((float)sbyteData[i] - (float)verticalScaling.YScaling.yoff) * (float)verticalScaling.YScaling.ymult + (float)verticalScaling.YScaling.yzero;
+                        waveformData[i] = (sbyteData[i] - verticalScaling.YScaling.yoff) * verticalScaling.YScaling.ymult + verticalScaling.YScaling.yzero;
                     }
                 }
             }            

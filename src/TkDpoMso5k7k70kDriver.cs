@@ -125,11 +125,10 @@ namespace Zalrotor.Oscilloscope
             }
             set
             {
-                bool onvalue = true;                  
                 if (Capabilities.SupportsFastAcq)                                   
 
                 {
-                    if (value == onvalue)                                           
+                    if (value)                                           
                     {
                         _vi.FormattedIO.WriteLine("FASTA:STATE 1");                
                     }

@@ -54,7 +54,7 @@ namespace Zalrotor.Oscilloscope
 
 		#region Abort Async Operation
 
-		public new void AbortAsyncOperation(IAsyncResult ar)
+		public void AbortAsyncOperation(IAsyncResult ar)
 		{
 			System.Runtime.Remoting.Messaging.AsyncResult async = (System.Runtime.Remoting.Messaging.AsyncResult)ar;
 			if (async.AsyncDelegate is FetchAnalogWaveformCaller)
@@ -355,7 +355,7 @@ namespace Zalrotor.Oscilloscope
 					data = new float[rawAcquisition.Length];
 					for (int i = 0; i < rawAcquisition.Length; i++)
 					{
-						data[i] = ((float)rawAcquisition[i] - verticalScaling.YScaling.yoff) * verticalScaling.YScaling.ymult + verticalScaling.YScaling.yzero;
+						data[i] = (rawAcquisition[i] - verticalScaling.YScaling.yoff) * verticalScaling.YScaling.ymult + verticalScaling.YScaling.yzero;
 					}
 				}
 			}
@@ -370,7 +370,7 @@ namespace Zalrotor.Oscilloscope
 					data = new float[rawAcquisition.Length];
 					for (int i = 0; i < rawAcquisition.Length; i++)
 					{
-						data[i] = ((float)rawAcquisition[i] - verticalScaling.YScaling.yoff) * verticalScaling.YScaling.ymult + verticalScaling.YScaling.yzero;
+						data[i] = (rawAcquisition[i] - verticalScaling.YScaling.yoff) * verticalScaling.YScaling.ymult + verticalScaling.YScaling.yzero;
 					}
 				}
 			}

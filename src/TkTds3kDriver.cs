@@ -282,7 +282,7 @@ namespace Zalrotor.Oscilloscope
                 }
 
                 byte[] hdrData;
-                int bytesRead = 0, bytesLeft, currBytesToRead;
+                int bytesLeft, currBytesToRead;
 
                 hdrData = _vi.RawIO.Read(14);
 

@@ -607,7 +607,6 @@ namespace Zalrotor.Oscilloscope.Data
 
         private SaveOnEventStatus checkSaveOnEventOccured()
         {
-            SaveOnEventStatus res = SaveOnEventStatus.Waiting;
             if (_SaveOnTrigger && (_scope.Acquisition.State == DorteVelAcquisitioneState.Off))
             {
                 return SaveOnEventStatus.Triggered;
@@ -617,7 +616,7 @@ namespace Zalrotor.Oscilloscope.Data
                 return SaveOnEventStatus.TimerElapsed;
             }
 
-            return res;
+            return SaveOnEventStatus.Waiting;
 
         }
 

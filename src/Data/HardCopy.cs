@@ -56,11 +56,8 @@ namespace Zalrotor.Oscilloscope.Data
         /// </returns>
         public Image ToImage()
         {
-            Image hardCopyImage;
             // The image reads from its stream for as long as it lives, so the stream is left open.
-            MemoryStream mStream = new MemoryStream(_hardCopyData);
-            hardCopyImage = Image.FromStream(mStream);
-            return (hardCopyImage);
+            return Image.FromStream(new MemoryStream(_hardCopyData));
         }
 
         /// <summary>
