@@ -1832,7 +1832,7 @@ namespace Zalrotor.Oscilloscope
 
         /**********************************************************************/
 
-        #region DorteVel.cs
+        #region Interface implementations
 
 #region Zalrotor.Oscilloscope.IDorteVel
 
